@@ -28,6 +28,11 @@ namespace SynoRen.WP7.SDK
 {
   public abstract partial class MMAdView : UserControl
   {
+    internal const string AD_BANNER_TOP = nameof(MMAdType.MMBannerAdTop);
+    internal const string AD_BANNER_BOTTOM = nameof(MMAdType.MMBannerAdBottom);
+    internal const string AD_BANNER_RECTANGLE = nameof(MMAdType.MMBannerAdRectangle);
+    internal const string AD_FULLSCREEN_LAUNCH = nameof(MMAdType.MMFullScreenAdLaunch);
+    internal const string AD_FULLSCREEN_TRANSITION = nameof(MMAdType.MMFullScreenAdTransition);
     private MMAdType z;
     private object aa;
     private string ab;

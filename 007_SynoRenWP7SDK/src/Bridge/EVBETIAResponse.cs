@@ -13,7 +13,7 @@ namespace SynoRen.WP7.SDK.Bridge
         /// <summary>
         /// These are the values written into the "result" field.
         /// </summary>
-        internal const int ERROR = 0, SUCCESS = 1;
+        internal const int ERROR = 0, RESULT_SUCCESS = 1;
         private string _className;
         private string _methodName;
         private int _result;
@@ -88,7 +88,7 @@ namespace SynoRen.WP7.SDK.Bridge
         internal static EVBETIAResponse ResponseWithSuccess (string success)
         {
             return new EVBETIAResponse () {
-                Result = SUCCESS, Response = success
+                Result = RESULT_SUCCESS, Response = success
             };
         }
 

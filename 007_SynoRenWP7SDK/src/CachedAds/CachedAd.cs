@@ -31,7 +31,7 @@ namespace SynoRen.WP7.SDK.CachedAds
         /// <summary>
         /// The name of the directory used for saving cached components.
         /// </summary>
-        static private String _CacheDirectory = "SynoRenCache";
+        static internal String _CacheDirectory = "SynoRenCache";
 
         /// <summary>
         /// The name of the file that contains the cached ad's data.

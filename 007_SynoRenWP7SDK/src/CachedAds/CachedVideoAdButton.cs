@@ -1,6 +1,6 @@
 namespace SynoRen.WP7.SDK.CachedAds {
 #if !MMLIBRARY
-using TORDEVAN;
+using static TORDEVAN;
 #endif
 using System;
 using System.Windows;

@@ -1,0 +1,264 @@
+// Stand-in for Silverlight's controls on the phone (System.Windows.Controls, .Primitives, Shapes,
+// Input): the elements the code and its XAML create, with the properties they set and the events
+// they hook. No layout or drawing. An open Popup puts its child in the live tree.
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Input;
+using System.Windows.Media;
+
+namespace System.Windows.Controls
+{
+    public class Control : FrameworkElement
+    {
+        public Brush Background { get; set; }
+
+        public Brush Foreground { get; set; }
+
+        public double FontSize { get; set; }
+
+        public Thickness BorderThickness { get; set; }
+
+        public bool IsEnabled { get; set; } = true;
+    }
+
+    public class ContentControl : Control
+    {
+        private object content;
+
+        public object Content
+        {
+            get { return content; }
+            set
+            {
+                Adopt(content as UIElement, false);
+                content = value;
+                Adopt(content as UIElement, IsLive);
+            }
+        }
+
+        internal override IEnumerable<UIElement> LiveChildren
+        {
+            get { if (content is UIElement) yield return (UIElement)content; }
+        }
+    }
+
+    public class UserControl : Control
+    {
+        private UIElement content;
+
+        public UIElement Content
+        {
+            get { return content; }
+            set
+            {
+                Adopt(content, false);
+                content = value;
+                Adopt(content, IsLive);
+            }
+        }
+
+        internal override IEnumerable<UIElement> LiveChildren
+        {
+            get { if (content != null) yield return content; }
+        }
+    }
+
+    public class UIElementCollection : List<UIElement>
+    {
+        private readonly UIElement owner;
+
+        internal UIElementCollection(UIElement owner) { this.owner = owner; }
+
+        public new void Add(UIElement element)
+        {
+            base.Add(element);
+            owner.Adopt(element, owner.IsLive);
+        }
+    }
+
+    public class Panel : FrameworkElement
+    {
+        public Panel() { Children = new UIElementCollection(this); }
+
+        public Brush Background { get; set; }
+
+        public UIElementCollection Children { get; private set; }
+
+        internal override IEnumerable<UIElement> LiveChildren { get { return Children; } }
+    }
+
+    public class Grid : Panel
+    {
+        public List<RowDefinition> RowDefinitions { get; } = new List<RowDefinition>();
+
+        public static void SetRow(FrameworkElement element, int value) { }
+    }
+
+    public class RowDefinition : DependencyObject
+    {
+        public GridLength Height { get; set; }
+    }
+
+    public class Canvas : Panel
+    {
+        private static readonly Dictionary<UIElement, Point> positions = new Dictionary<UIElement, Point>();
+
+        public static void SetLeft(UIElement element, double length)
+        {
+            lock (positions)
+                positions[element] = new Point(length, GetTop(element));
+        }
+
+        public static void SetTop(UIElement element, double length)
+        {
+            lock (positions)
+                positions[element] = new Point(GetLeft(element), length);
+        }
+
+        public static double GetLeft(UIElement element)
+        {
+            Point p;
+            lock (positions)
+                return positions.TryGetValue(element, out p) ? p.X : 0;
+        }
+
+        public static double GetTop(UIElement element)
+        {
+            Point p;
+            lock (positions)
+                return positions.TryGetValue(element, out p) ? p.Y : 0;
+        }
+    }
+
+    public class Button : ContentControl
+    {
+        public event RoutedEventHandler Click;
+
+        /// <summary>Host hook: the user taps the button; a disabled button does not click.</summary>
+        public void PerformClick()
+        {
+            if (IsEnabled && Click != null)
+                Click(this, new RoutedEventArgs());
+        }
+    }
+
+    public class TextBlock : FrameworkElement
+    {
+        public string Text { get; set; }
+
+        public double FontSize { get; set; }
+
+        public Brush Foreground { get; set; }
+    }
+
+    public class ProgressBar : Control
+    {
+        public bool IsIndeterminate { get; set; }
+    }
+
+    public class MediaElement : FrameworkElement
+    {
+    }
+
+    public class Image : FrameworkElement
+    {
+        public ImageSource Source { get; set; }
+    }
+}
+
+namespace System.Windows.Controls.Primitives
+{
+    public class Popup : FrameworkElement
+    {
+        /// <summary>The popups open now, in the order they opened, as the phone's root shows them.</summary>
+        public static readonly List<Popup> OpenPopups = new List<Popup>();
+
+        private UIElement child;
+        private bool isOpen;
+
+        public UIElement Child
+        {
+            get { return child; }
+            set
+            {
+                Adopt(child, false);
+                child = value;
+                Adopt(child, isOpen);
+            }
+        }
+
+        public double HorizontalOffset { get; set; }
+
+        public double VerticalOffset { get; set; }
+
+        public event EventHandler Opened;
+
+        public event EventHandler Closed;
+
+        public bool IsOpen
+        {
+            get { return isOpen; }
+            set
+            {
+                if (isOpen == value)
+                    return;
+                isOpen = value;
+                lock (OpenPopups)
+                {
+                    if (value)
+                        OpenPopups.Add(this);
+                    else
+                        OpenPopups.Remove(this);
+                }
+                if (value)
+                    EnterTree();
+                else
+                    LeaveTree();
+                EventHandler handler = value ? Opened : Closed;
+                if (handler != null)
+                    handler(this, EventArgs.Empty);
+            }
+        }
+
+        internal override IEnumerable<UIElement> LiveChildren
+        {
+            get { if (child != null) yield return child; }
+        }
+    }
+}
+
+namespace System.Windows.Shapes
+{
+    public class Shape : FrameworkElement
+    {
+        public Brush Fill { get; set; }
+    }
+
+    public class Rectangle : Shape
+    {
+    }
+}
+
+namespace System.Windows.Input
+{
+    public class MouseButtonEventArgs : RoutedEventArgs
+    {
+    }
+
+    public delegate void MouseButtonEventHandler(object sender, MouseButtonEventArgs e);
+
+    public class ManipulationStartedEventArgs : RoutedEventArgs
+    {
+        public Point ManipulationOrigin { get; internal set; }
+    }
+
+    public class ManipulationDeltaEventArgs : RoutedEventArgs
+    {
+        public Point ManipulationOrigin { get; internal set; }
+    }
+
+    public class ManipulationCompletedEventArgs : RoutedEventArgs
+    {
+        public Point ManipulationOrigin { get; internal set; }
+    }
+}

@@ -1,0 +1,146 @@
+// Stand-in for Silverlight's System.Windows.Media (+Animation, +Imaging) on the phone: colours,
+// brushes and transforms as plain values; a Storyboard's Begin sets each simple target (an object
+// and one property name) to the animation's To and raises Completed; images keep their bytes.
+using System.Collections.Generic;
+using System.IO;
+
+namespace System.Windows.Media
+{
+    public struct Color
+    {
+        public byte A, R, G, B;
+
+        public static Color FromArgb(byte a, byte r, byte g, byte b)
+        {
+            return new Color { A = a, R = r, G = g, B = b };
+        }
+    }
+
+    public static class Colors
+    {
+        public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
+        public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
+        public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
+        public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
+    }
+
+    public class Brush : DependencyObject
+    {
+        public double Opacity { get; set; } = 1;
+    }
+
+    public class SolidColorBrush : Brush
+    {
+        public SolidColorBrush() { }
+
+        public SolidColorBrush(Color color) { Color = color; }
+
+        public Color Color { get; set; }
+    }
+
+    public class ImageBrush : Brush
+    {
+        public ImageSource ImageSource { get; set; }
+    }
+
+    public class ImageSource : DependencyObject
+    {
+    }
+
+    public class Transform : DependencyObject
+    {
+    }
+
+    public class CompositeTransform : Transform
+    {
+        public double TranslateX { get; set; }
+        public double ScaleY { get; set; } = 1;
+    }
+}
+
+namespace System.Windows.Media.Imaging
+{
+    public class BitmapImage : ImageSource
+    {
+        public Uri UriSource { get; set; }
+
+        /// <summary>The image's bytes, as read from the stream given to SetSource.</summary>
+        public byte[] Data { get; private set; }
+
+        public void SetSource(Stream streamSource)
+        {
+            MemoryStream copy = new MemoryStream();
+            streamSource.CopyTo(copy);
+            Data = copy.ToArray();
+        }
+    }
+}
+
+namespace System.Windows.Media.Animation
+{
+    public class Timeline : DependencyObject
+    {
+        public Duration Duration { get; set; }
+
+        public event EventHandler Completed;
+
+        internal void RaiseCompleted()
+        {
+            if (Completed != null)
+                Completed(this, EventArgs.Empty);
+        }
+    }
+
+    public class DoubleAnimation : Timeline
+    {
+        public double? From { get; set; }
+
+        public double? To { get; set; }
+    }
+
+    public sealed class Storyboard : Timeline
+    {
+        private static readonly Dictionary<Timeline, object[]> targets = new Dictionary<Timeline, object[]>();
+
+        public List<Timeline> Children { get; } = new List<Timeline>();
+
+        public static void SetTarget(Timeline element, DependencyObject value) { Set(element, 0, value); }
+
+        public static void SetTargetName(Timeline element, string name) { Set(element, 1, name); }
+
+        public static void SetTargetProperty(Timeline element, PropertyPath path) { Set(element, 2, path); }
+
+        private static void Set(Timeline element, int slot, object value)
+        {
+            lock (targets)
+            {
+                object[] t;
+                if (!targets.TryGetValue(element, out t))
+                    targets[element] = t = new object[3];
+                t[slot] = value;
+            }
+        }
+
+        public void Begin()
+        {
+            foreach (Timeline child in Children)
+            {
+                object[] t;
+                lock (targets)
+                    targets.TryGetValue(child, out t);
+                DoubleAnimation animation = child as DoubleAnimation;
+                if (t == null || animation == null || animation.To == null || t[2] == null)
+                    continue;
+                object target = t[0];
+                if (target == null && t[1] != null && NameScope != null)
+                    NameScope.TryGetValue((string)t[1], out target);
+                Reflection.PropertyInfo property = target == null ? null : target.GetType().GetProperty(((PropertyPath)t[2]).Path);
+                if (property != null)
+                    property.SetValue(target, animation.To.Value);
+            }
+            RaiseCompleted();
+        }
+
+        public void Stop() { }
+    }
+}

@@ -1,0 +1,142 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Shapes;
+using Microsoft.Devices.Sensors;
+using Microsoft.Phone;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Shell;
+using Microsoft.Phone.Tasks;
+using Xunit;
+
+namespace Tests
+{
+    public class WellaLinTests : PhoneApp
+    {
+        private static readonly Uri Landing = new Uri("http://landing.example/offer");
+
+        private readonly wellaLin.MMAdView banner;
+        private readonly WebBrowser bannerBrowser;
+
+        public WellaLinTests()
+        {
+            banner = Place(() => new wellaLin.MMAdView { Apid = "wl-apid", RefreshTimer = -1 });
+            bannerBrowser = PhoneHost.Invoke(() => (WebBrowser)banner.FindName("MMAdViewBrowser"));
+        }
+
+        private Popup OpenOverlay()
+        {
+            Popup[] before = OpenPopups();
+            bannerBrowser.Navigate(Landing);
+            Assert.True(PhoneHost.WaitFor(() => OpenPopups().Length > before.Length));
+            return OpenPopups().Except(before).Single();
+        }
+
+        private static T Named<T>(Popup overlay, string name)
+        {
+            return PhoneHost.Invoke(() => (T)((FrameworkElement)overlay.Child).FindName(name));
+        }
+
+        [Fact]
+        public void LinkInBannerOpensOverlayOnTheLandingPage()
+        {
+            int opened = 0;
+            banner.MMOverlayOpened += (s, e) => opened++;
+
+            Popup overlay = OpenOverlay();
+
+            WebBrowser overlayBrowser = Named<WebBrowser>(overlay, "MMOverlayViewBrowser");
+            Assert.True(PhoneHost.WaitFor(() => Landing.Equals(overlayBrowser.Source)));
+            Assert.Equal(1, opened);
+            Assert.Null(bannerBrowser.Source);
+        }
+
+        [Theory]
+        [InlineData("shouldClickToMarketplace;http://x")]
+        [InlineData("shouldClickToMovie;http://x")]
+        [InlineData("shouldOverlay:false")]
+        public void ScriptNoticesChooseWhereALinkOpens(string notice)
+        {
+            int marketplace = 0, browser = 0;
+            banner.MMMarketplaceOpened += (s, e) => marketplace++;
+            banner.MMBrowserOpened += (s, e) => browser++;
+            bannerBrowser.Notify(notice);
+            bannerBrowser.Navigate(Landing);
+
+            if (notice.StartsWith("shouldClickToMarketplace"))
+            {
+                Assert.Equal(Landing.ToString(), Task<MarketplaceDetailTask>().ContentIdentifier);
+                Assert.Equal(1, marketplace);
+            }
+            else if (notice.StartsWith("shouldClickToMovie"))
+                Assert.Equal(Landing, Task<MediaPlayerLauncher>().Media);
+            else
+            {
+                Assert.Equal(Uri.EscapeDataString(Landing.ToString()), Task<WebBrowserTask>().URL);
+                Assert.Equal(1, browser);
+            }
+            PhoneHost.WaitIdle();
+            Assert.Empty(OpenPopups());
+        }
+
+        [Fact]
+        public void OverlayHidesTheAppBarUntilClosedByButtonOrBackKey()
+        {
+            ApplicationBar bar = new ApplicationBar { IsVisible = true };
+            Page.ApplicationBar = bar;
+
+            Popup overlay = OpenOverlay();
+            Assert.False(bar.IsVisible);
+            PhoneHost.Invoke(() => Named<Button>(overlay, "button").PerformClick());
+            Assert.False(overlay.IsOpen);
+            Assert.True(bar.IsVisible);
+
+            overlay = OpenOverlay();
+            Assert.False(bar.IsVisible);
+            PhoneHost.PressBack();
+            Assert.False(overlay.IsOpen);
+            Assert.True(bar.IsVisible);
+            Assert.Same(Page, PhoneHost.Frame.Content);
+        }
+
+        [Fact]
+        public void SwipeRectangleForwardsTouchesAndMalformedOnesAreIgnored()
+        {
+            Popup overlay = OpenOverlay();
+            WebBrowser overlayBrowser = Named<WebBrowser>(overlay, "MMOverlayViewBrowser");
+
+            overlayBrowser.Notify("CreateSwipeRectangle:poster,10,x,50,60");
+            overlayBrowser.Notify("CreateSwipeRectangle:poster,10,100,-5,60");
+            PhoneHost.WaitIdle();
+            Assert.Single(OpenPopups());
+
+            overlayBrowser.Notify("CreateSwipeRectangle:poster,10,100,50,60");
+            Assert.True(PhoneHost.WaitFor(() => OpenPopups().Length == 2));
+            Popup swipe = OpenPopups()[1];
+            Assert.Equal(280, swipe.VerticalOffset);
+            PhoneHost.Invoke(() => swipe.Child.Swipe(new Point(1, 2), new Point(30, 40)));
+
+            string[] touches = overlayBrowser.ScriptCalls.Where(c => c[0] == "touchWrapper").Select(c => c[1]).ToArray();
+            Assert.Equal(new[] { "type=touchstart&pageX=1&pageY=2", "type=touchmove&pageX=30&pageY=40", "type=touchend&pageX=30&pageY=40" }, touches);
+            Assert.IsType<Rectangle>(swipe.Child);
+        }
+
+        [Fact]
+        public void AccelerometerRunsBetweenShouldAccelerateAndStop()
+        {
+            Popup overlay = OpenOverlay();
+            WebBrowser overlayBrowser = Named<WebBrowser>(overlay, "MMOverlayViewBrowser");
+
+            overlayBrowser.Notify("stopAccelerometer");
+            overlayBrowser.Notify("shouldAccelerate");
+            Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == 1));
+            Accelerometer.Report(0.1, 0.2, 0.3);
+            Assert.Contains(overlayBrowser.ScriptCalls, c => c[0] == "accelerometerCallback");
+
+            overlayBrowser.Notify("stopAccelerometer");
+            Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == 0));
+        }
+    }
+}
