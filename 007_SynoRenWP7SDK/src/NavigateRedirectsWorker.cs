@@ -334,12 +334,6 @@ namespace SynoRen.WP7.SDK
 						{
 							try
 							{
-								HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(redirectionUri);
-								request.AllowAutoRedirect = false;
-								request.Method = "GET";
-								IAsyncResult r = request.BeginGetResponse(cb2 ?? (cb2 = a => autoResetEvent.Set()), request);
-								autoResetEvent.WaitOne();
-								response = (HttpWebResponse)((HttpWebRequest)r.AsyncState).EndGetResponse(r);
 								int contentLength = (int)response.ContentLength;
 								if (contentLength > 0)
 								{

@@ -2,6 +2,7 @@
 // one UI thread, as on the phone. Every element's Dispatcher and Deployment.Current.Dispatcher
 // post to it; DispatcherTimer ticks on it; other threads post with BeginInvoke.
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace System.Windows.Threading
@@ -61,6 +62,7 @@ namespace System.Windows.Threading
 
     public class DispatcherTimer
     {
+        private static readonly List<DispatcherTimer> running = new List<DispatcherTimer>();
         private Timer timer;
 
         public TimeSpan Interval { get; set; }
@@ -79,6 +81,8 @@ namespace System.Windows.Threading
                     Tick(this, EventArgs.Empty);
             }), null, Interval, Interval);
             timer = t;
+            lock (running)
+                running.Add(this);
         }
 
         public void Stop()
@@ -86,6 +90,22 @@ namespace System.Windows.Threading
             if (timer != null)
                 timer.Dispose();
             timer = null;
+            lock (running)
+                running.Remove(this);
+        }
+
+        /// <summary>Host hook: as if the time passed, each running timer whose interval fits in it ticks once.</summary>
+        public static void Elapse(TimeSpan time)
+        {
+            DispatcherTimer[] due;
+            lock (running)
+                due = running.FindAll(t => t.Interval <= time).ToArray();
+            foreach (DispatcherTimer t in due)
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    if (t.IsEnabled && t.Tick != null)
+                        t.Tick(t, EventArgs.Empty);
+                });
         }
     }
 }

@@ -1,0 +1,115 @@
+// Stand-in for the ad servers that the SynoRen SDK and wellaLin call (ads.adserver.example,
+// cvt.adserver.example, ads.example): an ASP.NET Core server on 127.0.0.1 that the process's HTTP
+// proxy points at, so the code keeps its own hosts. It answers from inventory.json, keyed by apid:
+// /getAd.php5 gives the apid's banner (or, for a full-screen ad type, its interstitial), an
+// unknown apid an empty answer (no fill); /appConfigServlet the apid's handshake; /handleConversion
+// an empty OK; /click/NAME a 302 to /redirect/NAME and that a 302 to the click's target; any URL
+// listed under "pages" that page. Every answer carries an exact content type and a Content-Length;
+// each request line is logged and kept in Requests.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace AdServer
+{
+    public sealed class AdServer : IDisposable
+    {
+        private readonly WebApplication app;
+        private readonly JsonObject inventory;
+        private readonly List<Uri> requests = new List<Uri>();
+
+        private AdServer(string inventoryPath)
+        {
+            inventory = (JsonObject)JsonNode.Parse(File.ReadAllText(inventoryPath));
+            WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            builder.Logging.ClearProviders();
+            app = builder.Build();
+            app.Run(Answer);
+        }
+
+        /// <summary>Starts the server with the inventory beside this assembly, or the given one.</summary>
+        public static AdServer Start(string inventoryPath = null)
+        {
+            AdServer server = new AdServer(inventoryPath ?? Path.Combine(AppContext.BaseDirectory, "inventory.json"));
+            server.app.StartAsync().GetAwaiter().GetResult();
+            return server;
+        }
+
+        /// <summary>Where the server listens, for the process's HTTP proxy.</summary>
+        public Uri Address
+        {
+            get { return new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First()); }
+        }
+
+        /// <summary>Every URL asked so far, in order.</summary>
+        public Uri[] Requests
+        {
+            get { lock (requests) return requests.ToArray(); }
+        }
+
+        private async Task Answer(HttpContext context)
+        {
+            HttpRequest request = context.Request;
+            Uri url = new Uri("http://" + request.Host + request.Path + request.QueryString);
+            lock (requests)
+                requests.Add(url);
+            Console.WriteLine("ad server: " + request.Method + " " + url);
+
+            string path = request.Path.Value;
+            string apid = request.Query["sdkapid"].FirstOrDefault() ?? request.Query["apid"].FirstOrDefault();
+            JsonObject ad = apid == null ? null : inventory["ads"][apid] as JsonObject;
+            string page = url.GetLeftPart(UriPartial.Path);
+            if (path == "/getAd.php5")
+            {
+                bool fullScreen = ((string)request.Query["adtype"] ?? "").StartsWith("MMFullScreen");
+                string html = ad == null ? "" : (string)ad[fullScreen ? "interstitial" : "banner"] ?? "";
+                await Send(context, ad == null ? "text/html" : (string)ad["contentType"] ?? "text/html", html);
+            }
+            else if (path == "/appConfigServlet")
+                await Send(context, "application/json", ad == null || ad["handshake"] == null ? "" : ad["handshake"].ToJsonString());
+            else if (path == "/handleConversion")
+                await Send(context, "text/html", "");
+            else if (path.StartsWith("/click/") || path.StartsWith("/redirect/"))
+            {
+                string name = path.Substring(path.IndexOf('/', 1) + 1);
+                context.Response.StatusCode = 302;
+                context.Response.Headers.Location = path.StartsWith("/click/")
+                    ? "http://ads.adserver.example/redirect/" + name
+                    : (string)inventory["clicks"][name];
+                await Send(context, "text/html", "");
+            }
+            else if (inventory["pages"][page] != null)
+                await Send(context, "text/html", (string)inventory["pages"][page]);
+            else
+            {
+                context.Response.StatusCode = 404;
+                await Send(context, "text/html", "");
+            }
+        }
+
+        private static Task Send(HttpContext context, string contentType, string body)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength = bytes.Length;
+            return context.Response.Body.WriteAsync(bytes, 0, bytes.Length);
+        }
+
+        public void Dispose()
+        {
+            app.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+}
