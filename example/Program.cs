@@ -28,6 +28,12 @@ class Program
                 view => Console.WriteLine("banner: ad shown"),
                 (view, error) => Console.WriteLine("banner: failed, " + error.Code)));
             Thread.Sleep(1000);
+            TORDEVAN.JSEvent += (sender, e) => Console.WriteLine("banner script log: " + sender);
+            WebBrowser bannerBrowser = PhoneHost.Invoke(() => (WebBrowser)banner.FindName("MMAdViewBrowser"));
+            bannerBrowser.Notify("log:the ad's script ran");
+            bannerBrowser.Notify("shouldOpen:http://ads.adserver.example/click/tel");
+            Thread.Sleep(1000);
+            PrintTasks();
 
             Console.WriteLine("-- SynoRen interstitial");
             MMInterstitialAd interstitial = PhoneHost.Invoke(() => new MMInterstitialAd());
@@ -48,6 +54,16 @@ class Program
             PhoneHost.Invoke(() => layout.Children.Add(wellaLinBanner));
             Thread.Sleep(1000);
             PhoneHost.WaitIdle();
+        }
+    }
+
+    static void PrintTasks()
+    {
+        lock (PhoneHost.Tasks)
+        {
+            foreach (object task in PhoneHost.Tasks)
+                Console.WriteLine("phone task started: " + task.GetType().Name);
+            PhoneHost.Tasks.Clear();
         }
     }
 }
