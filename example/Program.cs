@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Controls;
 using Microsoft.Phone;
 using Microsoft.Phone.Controls;
+using CYNOVIA.Phone.Ads.Provider;
 using SynoRen.WP7.SDK;
 
 class Program
@@ -53,8 +54,33 @@ class Program
             wellaLinBanner.MMAdFailure += (s, e) => Console.WriteLine("wellaLin: MMAdFailure");
             PhoneHost.Invoke(() => layout.Children.Add(wellaLinBanner));
             Thread.Sleep(1000);
+
+            Console.WriteLine("-- The app's ad rotator");
+            Rotate(layout, PhoneHost.Invoke(() => new CYNOVIA.Phone.Ads.SynoRen.SynoRenAdProvider { Apid = "banner" }));
+            Rotate(layout, PhoneHost.Invoke(() => new CYNOVIA.Phone.Ads.SynoRen.SynoRenAdProvider { Apid = "unknown-apid" }));
+            Rotate(layout, new CYNOVIA.Phone.Ads.InnerActive.InnerActiveAdProvider { IsTest = true, CountryCode = "DE" });
+            Rotate(layout, new CYNOVIA.Phone.Ads.AdDuplex.AdDuplexAdProvider { App = "example-app" });
+            Rotate(layout, new CYNOVIA.Phone.Ads.AdMob.AdMobAdProvider { AdUnit = "nofill" });
+            Rotate(layout, new CYNOVIA.Phone.Ads.AdMob.AdMobAdProvider { AdUnit = "example-unit" });
+            Rotate(layout, new CYNOVIA.Phone.Ads.MobFox.MobFoxAdProvider { Publisher = "example-publisher" });
+            Rotate(layout, new CYNOVIA.Phone.Ads.PubCenter.PubCenterAdProvider { IsTest = true });
             PhoneHost.WaitIdle();
         }
+    }
+
+    /// <summary>What the rotator does with each provider: listen, ask for a banner, place it, tap it, clean up.</summary>
+    static void Rotate(Grid layout, BaseAdProvider provider)
+    {
+        provider.NewAd += (s, e) => Console.WriteLine(provider.Name + ": NewAd");
+        provider.NoAd += (s, e) => Console.WriteLine(provider.Name + ": NoAd");
+        provider.AdError += (s, e) => Console.WriteLine(provider.Name + ": AdError, " + e.Exception.Message);
+        provider.AdEngaged += (s, e) => Console.WriteLine(provider.Name + ": AdEngaged");
+        System.Windows.FrameworkElement banner = PhoneHost.Invoke(() => { System.Windows.FrameworkElement b = provider.ProvideAd(); layout.Children.Add(b); return b; });
+        Thread.Sleep(500);
+        Console.WriteLine(provider.Name + ": the user taps the " + banner.GetType().Name);
+        PhoneHost.Invoke(banner.Tap);
+        PhoneHost.WaitIdle();
+        provider.Clean();
     }
 
     static void PrintTasks()

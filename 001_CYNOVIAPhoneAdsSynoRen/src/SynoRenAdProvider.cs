@@ -64,9 +64,9 @@ namespace CYNOVIA.Phone.Ads.SynoRen {
     private MMAdType Convert(AdType type) {
       switch (type) {
         case AdType.Top:
-          return MMAdType.Top;
+          return MMAdType.MMBannerAdTop;
         default:
-          return MMAdType.Bottom;
+          return MMAdType.MMBannerAdBottom;
       }
     }
 

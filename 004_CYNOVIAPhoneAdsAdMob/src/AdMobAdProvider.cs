@@ -107,7 +107,6 @@ namespace CYNOVIA.Phone.Ads.AdMob
                 OnDetachAction = weak => control.AdLeavingApplication -= weak.OnEvent
             };
             control.AdLeavingApplication += this._adLeavingApplicationListener.OnEvent;
-            control.AdLeavingApplication += this.AdLeavingApplication;
 
             return control;
         }
