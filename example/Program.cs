@@ -43,6 +43,26 @@ class Program
                 (view, error) => Console.WriteLine("interstitial: failed, " + error.Code)));
             Thread.Sleep(1000);
 
+            Console.WriteLine("-- SynoRen cached video ad");
+            MMInterstitialAd videoAd = PhoneHost.Invoke(() => new MMInterstitialAd());
+            PhoneHost.Invoke(() => videoAd.Fetch("video",
+                view => Console.WriteLine("video ad: fetched, available " + videoAd.IsAdAvailable()),
+                (view, error) => Console.WriteLine("video ad: failed, " + error.Code)));
+            Thread.Sleep(1000);
+            Console.WriteLine("video ad: displayed " + PhoneHost.Invoke(() => videoAd.Display()));
+            Thread.Sleep(300);
+            Console.WriteLine("the frame shows " + PhoneHost.Invoke(() => PhoneHost.Frame.Content.GetType().Name));
+            Thread.Sleep(1500);
+            Console.WriteLine("the video ended; the frame shows " + PhoneHost.Invoke(() => PhoneHost.Frame.Content.GetType().Name) + " with its leave-behind button; the user taps it");
+            PhoneHost.Invoke(() => ((Canvas)((PhoneApplicationPage)PhoneHost.Frame.Content).FindName("ButtonCanvas")).Children[1].Tap());
+            Thread.Sleep(500);
+            PrintTasks();
+            Console.WriteLine("the user presses Back");
+            PhoneHost.PressBack();
+            Console.WriteLine("the frame shows " + PhoneHost.Invoke(() => PhoneHost.Frame.Content.GetType().Name));
+            PhoneHost.Invoke(() => { MMException again; videoAd.Display(out again); Console.WriteLine("video ad: displayed again? " + again.Code); });
+            Thread.Sleep(500);
+
             Console.WriteLine("-- Conversion tracking");
             TORDEVAN.TrackConversion("goal-1");
             TORDEVAN.TrackConversion("goal-1");

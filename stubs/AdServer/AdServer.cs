@@ -1,8 +1,9 @@
 // Stand-in for the ad servers that the SynoRen SDK and wellaLin call (ads.adserver.example,
 // cvt.adserver.example, ads.example): an ASP.NET Core server on 127.0.0.1 that the process's HTTP
 // proxy points at, so the code keeps its own hosts. It answers from inventory.json, keyed by apid:
-// /getAd.php5 gives the apid's banner (or, for a full-screen ad type, its interstitial), an
-// unknown apid an empty answer (no fill); /appConfigServlet the apid's handshake; /handleConversion
+// /getAd.php5 gives the apid's banner (or, for a full-screen ad type, its video ad when it has
+// one, else its interstitial), an unknown apid an empty answer (no fill); /creative/FILE a file of
+// the creatives folder (video ads, their video and button images); /track/... an empty OK; /appConfigServlet the apid's handshake; /handleConversion
 // an empty OK; /click/NAME a 302 to /redirect/NAME and that a 302 to the click's target; any URL
 // listed under "pages" that page. Every answer carries an exact content type and a Content-Length;
 // each request line is logged and kept in Requests.
@@ -71,7 +72,9 @@ namespace AdServer
             string apid = request.Query["sdkapid"].FirstOrDefault() ?? request.Query["apid"].FirstOrDefault();
             JsonObject ad = apid == null ? null : inventory["ads"][apid] as JsonObject;
             string page = url.GetLeftPart(UriPartial.Path);
-            if (path == "/getAd.php5")
+            if (path == "/getAd.php5" && ad != null && ad["video"] != null && ((string)request.Query["adtype"] ?? "").StartsWith("MMFullScreen"))
+                await SendFile(context, (string)ad["video"]);
+            else if (path == "/getAd.php5")
             {
                 bool fullScreen = ((string)request.Query["adtype"] ?? "").StartsWith("MMFullScreen");
                 string html = ad == null ? "" : (string)ad[fullScreen ? "interstitial" : "banner"] ?? "";
@@ -79,7 +82,9 @@ namespace AdServer
             }
             else if (path == "/appConfigServlet")
                 await Send(context, "application/json", ad == null || ad["handshake"] == null ? "" : ad["handshake"].ToJsonString());
-            else if (path == "/handleConversion")
+            else if (path.StartsWith("/creative/"))
+                await SendFile(context, path.Substring("/creative/".Length));
+            else if (path == "/handleConversion" || path.StartsWith("/track/"))
                 await Send(context, "text/html", "");
             else if (path.StartsWith("/click/") || path.StartsWith("/redirect/"))
             {
@@ -99,9 +104,26 @@ namespace AdServer
             }
         }
 
+        /// <summary>A file of the creatives folder: a video ad (JSON), its video or a button image.</summary>
+        private static Task SendFile(HttpContext context, string name)
+        {
+            string file = Path.Combine(AppContext.BaseDirectory, "creatives", Path.GetFileName(name));
+            if (!File.Exists(file))
+            {
+                context.Response.StatusCode = 404;
+                return Send(context, "text/html", new byte[0]);
+            }
+            string type = name.EndsWith(".json") ? "application/json" : name.EndsWith(".mp4") ? "video/mp4" : "image/png";
+            return Send(context, type, File.ReadAllBytes(file));
+        }
+
         private static Task Send(HttpContext context, string contentType, string body)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(body);
+            return Send(context, contentType, Encoding.UTF8.GetBytes(body));
+        }
+
+        private static Task Send(HttpContext context, string contentType, byte[] bytes)
+        {
             context.Response.ContentType = contentType;
             context.Response.ContentLength = bytes.Length;
             return context.Response.Body.WriteAsync(bytes, 0, bytes.Length);

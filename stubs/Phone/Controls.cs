@@ -156,8 +156,83 @@ namespace System.Windows.Controls
         public bool IsIndeterminate { get; set; }
     }
 
+    /// <summary>
+    /// Plays without decoding: a source opens when it is an MP4 whose movie header gives its length
+    /// (the only field read), Position runs with the clock, and the media ends after that length;
+    /// any other source fails.
+    /// </summary>
     public class MediaElement : FrameworkElement
     {
+        private DateTime started;
+        private TimeSpan duration;
+        private System.Threading.Timer end;
+
+        public TimeSpan Position
+        {
+            get
+            {
+                if (end == null)
+                    return TimeSpan.Zero;
+                TimeSpan played = DateTime.UtcNow - started;
+                return played < duration ? played : duration;
+            }
+        }
+
+        public event RoutedEventHandler MediaOpened;
+
+        public event RoutedEventHandler MediaEnded;
+
+        public event EventHandler<ExceptionRoutedEventArgs> MediaFailed;
+
+        public void SetSource(Stream stream)
+        {
+            TimeSpan? length = Mp4Duration(stream);
+            stream.Dispose();
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (length == null)
+                {
+                    if (MediaFailed != null)
+                        MediaFailed(this, new ExceptionRoutedEventArgs(new InvalidDataException("Not an MP4 with a movie header.")));
+                    return;
+                }
+                duration = length.Value;
+                started = DateTime.UtcNow;
+                System.Threading.Timer timer = null;
+                timer = new System.Threading.Timer(_ => Dispatcher.BeginInvoke(() =>
+                {
+                    if (end == timer && MediaEnded != null)
+                        MediaEnded(this, new RoutedEventArgs());
+                }), null, duration, System.Threading.Timeout.InfiniteTimeSpan);
+                end = timer;
+                if (MediaOpened != null)
+                    MediaOpened(this, new RoutedEventArgs());
+            });
+        }
+
+        public void Stop()
+        {
+            if (end != null)
+                end.Dispose();
+            end = null;
+        }
+
+        /// <summary>The duration in an MP4's version 0 movie header ('mvhd'), or null.</summary>
+        private static TimeSpan? Mp4Duration(Stream stream)
+        {
+            MemoryStream copy = new MemoryStream();
+            stream.CopyTo(copy);
+            byte[] data = copy.ToArray();
+            for (int i = 4; i + 24 <= data.Length; i++)
+            {
+                if (data[i] != 'm' || data[i + 1] != 'v' || data[i + 2] != 'h' || data[i + 3] != 'd' || data[i + 4] != 0)
+                    continue;
+                uint timescale = (uint)(data[i + 16] << 24 | data[i + 17] << 16 | data[i + 18] << 8 | data[i + 19]);
+                uint units = (uint)(data[i + 20] << 24 | data[i + 21] << 16 | data[i + 22] << 8 | data[i + 23]);
+                return timescale == 0 ? (TimeSpan?)null : TimeSpan.FromSeconds((double)units / timescale);
+            }
+            return null;
+        }
     }
 
     public class Image : FrameworkElement

@@ -65,6 +65,13 @@ namespace System.Windows
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
+    public class ExceptionRoutedEventArgs : RoutedEventArgs
+    {
+        internal ExceptionRoutedEventArgs(Exception errorException) { ErrorException = errorException; }
+
+        public Exception ErrorException { get; private set; }
+    }
+
     public enum Visibility { Visible, Collapsed }
 
     public enum HorizontalAlignment { Left, Center, Right, Stretch }

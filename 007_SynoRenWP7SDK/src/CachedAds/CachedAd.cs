@@ -212,7 +212,7 @@ namespace SynoRen.WP7.SDK.CachedAds
                     cachedAdSet = new Dictionary<String, String>();
                 }
 
-                cachedAdSet.Add(cachedAd.VideoAd.Id, cachedAd.VideoAd.Vid);
+                cachedAdSet[cachedAd.VideoAd.Id] = cachedAd.VideoAd.Vid;
                 // Clearing the cached string makes CachedAdList rebuild it with the new acid on
                 // its next call.
                 cachedAdList = null;
