@@ -2,9 +2,11 @@
 // libraries' views the way an app does, and prints what comes back.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using Microsoft.Phone;
 using Microsoft.Phone.Controls;
 using CYNOVIA.Phone.Ads.Provider;
@@ -35,6 +37,26 @@ class Program
             bannerBrowser.Notify("shouldOpen:http://ads.adserver.example/click/tel");
             Thread.Sleep(1000);
             PrintTasks();
+
+            Console.WriteLine("-- SynoRen overlay and JavaScript bridge");
+            bannerBrowser.Notify("shouldShowTitlebar:true");
+            bannerBrowser.Notify("overlayTitle:Our offer");
+            bannerBrowser.Notify("shouldOpen:http://ads.adserver.example/click/landing");
+            Thread.Sleep(1000);
+            WebBrowser overlayBrowser = PhoneHost.Invoke(() => (WebBrowser)Popup.OpenPopups.Single(p => p.Name == "OverlayPopup").FindName("MMOverlayViewBrowser"));
+            Console.WriteLine("overlay open: " + TORDEVAN.IsOverlayOpen + ", showing " + overlayBrowser.Source);
+            foreach (string call in new[] { "MMDevice.getInfo?callback=show", "MMDevice.getOrientation?callback=show", "MMNotification.alert?title=Offer&message=Continue%3F&callback=show", "MMDevice.call?number=5550100&callback=show" })
+            {
+                Console.WriteLine("the overlay's page calls http://tordevan." + call);
+                overlayBrowser.Notify("http://tordevan." + call);
+                Thread.Sleep(300);
+            }
+            PhoneHost.Invoke(() => { foreach (string[] script in overlayBrowser.ScriptCalls.Where(c => c[0] == "eval")) Console.WriteLine("bridge answers: " + script[1]); });
+            PrintTasks();
+            Console.WriteLine("the user presses Back");
+            PhoneHost.PressBack();
+            Thread.Sleep(300);
+            Console.WriteLine("overlay open: " + TORDEVAN.IsOverlayOpen);
 
             Console.WriteLine("-- SynoRen interstitial");
             MMInterstitialAd interstitial = PhoneHost.Invoke(() => new MMInterstitialAd());

@@ -129,14 +129,15 @@ namespace Tests
             Popup overlay = OpenOverlay();
             WebBrowser overlayBrowser = Named<WebBrowser>(overlay, "MMOverlayViewBrowser");
 
+            int running = Accelerometer.Running;
             overlayBrowser.Notify("stopAccelerometer");
             overlayBrowser.Notify("shouldAccelerate");
-            Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == 1));
+            Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == running + 1));
             Accelerometer.Report(0.1, 0.2, 0.3);
             Assert.Contains(overlayBrowser.ScriptCalls, c => c[0] == "accelerometerCallback");
 
             overlayBrowser.Notify("stopAccelerometer");
-            Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == 0));
+            Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == running));
         }
     }
 }

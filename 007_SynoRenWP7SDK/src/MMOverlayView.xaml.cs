@@ -184,6 +184,8 @@ namespace SynoRen.WP7.SDK
             // The worker is created last, after the browser control exists from
             // InitializeComponent.
             this.navigateRedirectsWorker = new NavigateRedirectsWorker(NavigateRedirectsWorker.Mode.Overlay, null, this.MMOverlayViewBrowser);
+            // A page that navigates to a bridge URL is served as one that notifies it.
+            this.MMOverlayViewBrowser.Navigating += MMCommand.WebBrowserNavigating;
 
         }
 

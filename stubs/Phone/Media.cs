@@ -1,6 +1,6 @@
 // Stand-in for Silverlight's System.Windows.Media (+Animation, +Imaging) on the phone: colours,
 // brushes and transforms as plain values; a Storyboard's Begin sets each simple target (an object
-// and one property name) to the animation's To and raises Completed; images keep their bytes.
+// and one property name) to the animation's To, records each animation begun and raises Completed; images keep their bytes.
 using System.Collections.Generic;
 using System.IO;
 
@@ -104,6 +104,9 @@ namespace System.Windows.Media.Animation
 
         public List<Timeline> Children { get; } = new List<Timeline>();
 
+        /// <summary>Each animation begun, as "Target.Property From->To", where the host can read it.</summary>
+        public static readonly List<string> Begun = new List<string>();
+
         public static void SetTarget(Timeline element, DependencyObject value) { Set(element, 0, value); }
 
         public static void SetTargetName(Timeline element, string name) { Set(element, 1, name); }
@@ -134,6 +137,8 @@ namespace System.Windows.Media.Animation
                 object target = t[0];
                 if (target == null && t[1] != null && NameScope != null)
                     NameScope.TryGetValue((string)t[1], out target);
+                lock (Begun)
+                    Begun.Add((target == null ? "?" : ((target as FrameworkElement)?.Name ?? target.GetType().Name)) + "." + ((PropertyPath)t[2]).Path + " " + animation.From + "->" + animation.To);
                 Reflection.PropertyInfo property = target == null ? null : target.GetType().GetProperty(((PropertyPath)t[2]).Path);
                 if (property != null)
                     property.SetValue(target, animation.To.Value);
