@@ -3,18 +3,54 @@ using System;
 namespace CYNOVIA.Phone.Ads.Utils
 {
     /// <summary>
-    /// Passes an event source's callbacks on to an instance that it holds weakly, so the source
-    /// does not keep the instance alive. Once the instance is gone, or Detach is called, the
-    /// listener runs OnDetachAction once and reaches nobody after that.
+    /// Holds an instance weakly for a listener, so an event source does not keep it alive. Once
+    /// the instance is gone, or Detach is called, the listener runs its detach action once and
+    /// reaches nobody after that.
     /// </summary>
-    public class WeakEventListener<TInstance, TSource> where TInstance : class
+    public abstract class WeakEventListenerBase<TInstance> where TInstance : class
     {
         private readonly WeakReference<TInstance> instance;
         private bool detached;
 
-        public WeakEventListener(TInstance instance)
+        protected WeakEventListenerBase(TInstance instance)
         {
             this.instance = new WeakReference<TInstance>(instance);
+        }
+
+        /// <summary>
+        /// The instance while it lives and the listener is attached, else null; a listener whose
+        /// instance is gone detaches here.
+        /// </summary>
+        protected TInstance Target()
+        {
+            TInstance target;
+            if (detached)
+                return null;
+            if (instance.TryGetTarget(out target))
+                return target;
+            Detach();
+            return null;
+        }
+
+        public void Detach()
+        {
+            if (detached)
+                return;
+            detached = true;
+            OnDetached();
+        }
+
+        /// <summary>Runs the detach action once and drops both actions.</summary>
+        protected abstract void OnDetached();
+    }
+
+    /// <summary>
+    /// Passes an event source's callbacks on to an instance that it holds weakly.
+    /// </summary>
+    public class WeakEventListener<TInstance, TSource> : WeakEventListenerBase<TInstance> where TInstance : class
+    {
+        public WeakEventListener(TInstance instance) : base(instance)
+        {
         }
 
         public Action<TInstance, TSource> OnEventAction { get; set; }
@@ -23,23 +59,13 @@ namespace CYNOVIA.Phone.Ads.Utils
 
         public void OnEvent(TSource source)
         {
-            TInstance target;
-            if (detached)
-                return;
-            if (instance.TryGetTarget(out target))
-            {
-                if (OnEventAction != null)
-                    OnEventAction(target, source);
-            }
-            else
-                Detach();
+            TInstance target = Target();
+            if (target != null && OnEventAction != null)
+                OnEventAction(target, source);
         }
 
-        public void Detach()
+        protected override void OnDetached()
         {
-            if (detached)
-                return;
-            detached = true;
             if (OnDetachAction != null)
                 OnDetachAction(this);
             OnDetachAction = null;
@@ -50,14 +76,10 @@ namespace CYNOVIA.Phone.Ads.Utils
     /// <summary>
     /// The same for events that carry arguments.
     /// </summary>
-    public class WeakEventListener<TInstance, TSource, TEventArgs> where TInstance : class
+    public class WeakEventListener<TInstance, TSource, TEventArgs> : WeakEventListenerBase<TInstance> where TInstance : class
     {
-        private readonly WeakReference<TInstance> instance;
-        private bool detached;
-
-        public WeakEventListener(TInstance instance)
+        public WeakEventListener(TInstance instance) : base(instance)
         {
-            this.instance = new WeakReference<TInstance>(instance);
         }
 
         public Action<TInstance, TSource, TEventArgs> OnEventAction { get; set; }
@@ -66,23 +88,13 @@ namespace CYNOVIA.Phone.Ads.Utils
 
         public void OnEvent(TSource source, TEventArgs eventArgs)
         {
-            TInstance target;
-            if (detached)
-                return;
-            if (instance.TryGetTarget(out target))
-            {
-                if (OnEventAction != null)
-                    OnEventAction(target, source, eventArgs);
-            }
-            else
-                Detach();
+            TInstance target = Target();
+            if (target != null && OnEventAction != null)
+                OnEventAction(target, source, eventArgs);
         }
 
-        public void Detach()
+        protected override void OnDetached()
         {
-            if (detached)
-                return;
-            detached = true;
             if (OnDetachAction != null)
                 OnDetachAction(this);
             OnDetachAction = null;
