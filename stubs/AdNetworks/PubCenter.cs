@@ -1,6 +1,6 @@
 // Stand-in for the PubCenter ad SDK (Microsoft.Advertising.Mobile.UI): once loaded, the control
-// decides with no network from its own settings: the test application "test_client" or an
-// application and ad unit id get an ad (AdRefreshed); a missing id, or the ad unit "nofill", gets
+// decides with no network from its own settings: an application and ad unit id (in test mode the
+// provider's "test_client" and "TextAd") get an ad (AdRefreshed); a missing id, or the ad unit "nofill", gets
 // the error "No ad available."; an id with white space in it gets the error "Invalid application
 // or ad unit id." (ErrorOccurred). A tap on an ad engages it (IsEngagedChanged).
 using System;

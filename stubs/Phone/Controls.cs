@@ -12,10 +12,6 @@ namespace System.Windows.Controls
     {
         public Brush Background { get; set; }
 
-        public Brush Foreground { get; set; }
-
-        public double FontSize { get; set; }
-
         public Thickness BorderThickness { get; set; }
 
         public bool IsEnabled { get; set; } = true;

@@ -19,11 +19,6 @@ namespace System.Windows
 
         public Dispatcher Dispatcher { get { return Deployment.UIDispatcher; } }
 
-        public bool CheckAccess()
-        {
-            return Dispatcher.CheckAccess();
-        }
-
         public object GetValue(DependencyProperty dp)
         {
             object value;
@@ -103,8 +98,7 @@ namespace System.Windows
 
         public Size(double width, double height) { Width = width; Height = height; }
 
-        public static Size Empty { get { return new Size { Width = double.NegativeInfinity, Height = double.NegativeInfinity }; } }
-
+        /// <summary>An element's size is never empty here: it is its own Width and Height, or 0.</summary>
         public bool IsEmpty { get { return Width < 0; } }
     }
 
@@ -237,8 +231,6 @@ namespace System.Windows
         public HorizontalAlignment HorizontalAlignment { get; set; }
 
         public VerticalAlignment VerticalAlignment { get; set; }
-
-        public object Tag { get; set; }
 
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
 

@@ -104,8 +104,6 @@ namespace System.Device.Location
 {
     public class GeoCoordinate
     {
-        public GeoCoordinate() : this(double.NaN, double.NaN) { }
-
         public GeoCoordinate(double latitude, double longitude)
         {
             Latitude = latitude;

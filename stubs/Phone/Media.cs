@@ -40,7 +40,6 @@ namespace System.Windows.Media
 
     public class ImageBrush : Brush
     {
-        public ImageSource ImageSource { get; set; }
     }
 
     public class ImageSource : DependencyObject
@@ -53,8 +52,6 @@ namespace System.Windows.Media
 
     public class CompositeTransform : Transform
     {
-        public double TranslateX { get; set; }
-        public double ScaleY { get; set; } = 1;
     }
 }
 

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Phone.Shell: the system tray flag, the page's application bar and the
-// tile schedule, which records its settings and whether it runs.
+// tile schedule, which keeps its settings and does nothing when started or stopped.
 using System;
 namespace Microsoft.Phone.Shell
 {
@@ -32,10 +32,8 @@ namespace Microsoft.Phone.Shell
 
         public Uri RemoteImageUri { get; set; }
 
-        public bool IsRunning { get; private set; }
+        public void Start() { }
 
-        public void Start() { IsRunning = true; }
-
-        public void Stop() { IsRunning = false; }
+        public void Stop() { }
     }
 }

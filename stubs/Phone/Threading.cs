@@ -53,11 +53,6 @@ namespace System.Windows.Threading
             Interlocked.Increment(ref pending);
             queue.Add(a);
         }
-
-        public void BeginInvoke(Delegate d, params object[] args)
-        {
-            BeginInvoke(() => d.DynamicInvoke(args));
-        }
     }
 
     public class DispatcherTimer
