@@ -93,7 +93,6 @@ namespace CYNOVIA.Phone.Ads.MobFox
             };
             control.NoAd += _noAdListener.OnEvent;
 
-
             return control;
         }
 

@@ -271,7 +271,7 @@ namespace SynoRen.WP7.SDK
 					extension = adView.AdType.ToString();
 				if (!HandleUri(redirectionUri, extension, adView))
 				{
-					AsyncCallback cb = null, cb2 = null;
+					AsyncCallback cb = null;
 					autoResetEvent = new AutoResetEvent(false);
 					handled = false;
 					do
