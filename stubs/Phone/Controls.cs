@@ -97,33 +97,16 @@ namespace System.Windows.Controls
 
     public class Canvas : Panel
     {
-        private static readonly Dictionary<UIElement, Point> positions = new Dictionary<UIElement, Point>();
+        private static readonly DependencyProperty LeftProperty = DependencyProperty.Register("Left", typeof(double), typeof(Canvas), null);
+        private static readonly DependencyProperty TopProperty = DependencyProperty.Register("Top", typeof(double), typeof(Canvas), null);
 
-        public static void SetLeft(UIElement element, double length)
-        {
-            lock (positions)
-                positions[element] = new Point(length, GetTop(element));
-        }
+        public static void SetLeft(UIElement element, double length) { element.SetValue(LeftProperty, length); }
 
-        public static void SetTop(UIElement element, double length)
-        {
-            lock (positions)
-                positions[element] = new Point(GetLeft(element), length);
-        }
+        public static void SetTop(UIElement element, double length) { element.SetValue(TopProperty, length); }
 
-        public static double GetLeft(UIElement element)
-        {
-            Point p;
-            lock (positions)
-                return positions.TryGetValue(element, out p) ? p.X : 0;
-        }
+        public static double GetLeft(UIElement element) { return (double)element.GetValue(LeftProperty); }
 
-        public static double GetTop(UIElement element)
-        {
-            Point p;
-            lock (positions)
-                return positions.TryGetValue(element, out p) ? p.Y : 0;
-        }
+        public static double GetTop(UIElement element) { return (double)element.GetValue(TopProperty); }
     }
 
     public class Button : ContentControl

@@ -97,46 +97,36 @@ namespace System.Windows.Media.Animation
 
     public sealed class Storyboard : Timeline
     {
-        private static readonly Dictionary<Timeline, object[]> targets = new Dictionary<Timeline, object[]>();
+        private static readonly DependencyProperty TargetProperty = DependencyProperty.Register("Target", typeof(DependencyObject), typeof(Storyboard), null);
+        private static readonly DependencyProperty TargetNameProperty = DependencyProperty.Register("TargetName", typeof(string), typeof(Storyboard), null);
+        private static readonly DependencyProperty TargetPropertyProperty = DependencyProperty.Register("TargetProperty", typeof(PropertyPath), typeof(Storyboard), null);
 
         public List<Timeline> Children { get; } = new List<Timeline>();
 
         /// <summary>Each animation begun, as "Target.Property From->To", where the host can read it.</summary>
         public static readonly List<string> Begun = new List<string>();
 
-        public static void SetTarget(Timeline element, DependencyObject value) { Set(element, 0, value); }
+        public static void SetTarget(Timeline element, DependencyObject value) { element.SetValue(TargetProperty, value); }
 
-        public static void SetTargetName(Timeline element, string name) { Set(element, 1, name); }
+        public static void SetTargetName(Timeline element, string name) { element.SetValue(TargetNameProperty, name); }
 
-        public static void SetTargetProperty(Timeline element, PropertyPath path) { Set(element, 2, path); }
-
-        private static void Set(Timeline element, int slot, object value)
-        {
-            lock (targets)
-            {
-                object[] t;
-                if (!targets.TryGetValue(element, out t))
-                    targets[element] = t = new object[3];
-                t[slot] = value;
-            }
-        }
+        public static void SetTargetProperty(Timeline element, PropertyPath path) { element.SetValue(TargetPropertyProperty, path); }
 
         public void Begin()
         {
             foreach (Timeline child in Children)
             {
-                object[] t;
-                lock (targets)
-                    targets.TryGetValue(child, out t);
                 DoubleAnimation animation = child as DoubleAnimation;
-                if (t == null || animation == null || animation.To == null || t[2] == null)
+                PropertyPath path = (PropertyPath)child.GetValue(TargetPropertyProperty);
+                if (animation == null || animation.To == null || path == null)
                     continue;
-                object target = t[0];
-                if (target == null && t[1] != null && NameScope != null)
-                    NameScope.TryGetValue((string)t[1], out target);
+                object target = child.GetValue(TargetProperty);
+                string name = (string)child.GetValue(TargetNameProperty);
+                if (target == null && name != null && NameScope != null)
+                    NameScope.TryGetValue(name, out target);
                 lock (Begun)
-                    Begun.Add((target == null ? "?" : ((target as FrameworkElement)?.Name ?? target.GetType().Name)) + "." + ((PropertyPath)t[2]).Path + " " + animation.From + "->" + animation.To);
-                Reflection.PropertyInfo property = target == null ? null : target.GetType().GetProperty(((PropertyPath)t[2]).Path);
+                    Begun.Add((target == null ? "?" : ((target as FrameworkElement)?.Name ?? target.GetType().Name)) + "." + path.Path + " " + animation.From + "->" + animation.To);
+                Reflection.PropertyInfo property = target == null ? null : target.GetType().GetProperty(path.Path);
                 if (property != null)
                     property.SetValue(target, animation.To.Value);
             }
