@@ -45,6 +45,12 @@ namespace Tests
                 return PhoneHost.Tasks.OfType<T>().Last();
         }
 
+        /// <summary>The element that the XAML around the given one names so, looked up on the UI thread.</summary>
+        protected static T Named<T>(System.Windows.FrameworkElement element, string name)
+        {
+            return PhoneHost.Invoke(() => (T)element.FindName(name));
+        }
+
         protected static Popup[] OpenPopups()
         {
             return PhoneHost.Invoke(() => { lock (Popup.OpenPopups) return Popup.OpenPopups.ToArray(); });

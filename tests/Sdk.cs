@@ -55,7 +55,7 @@ namespace Tests
 
         protected static WebBrowser Browser(MMAdView view)
         {
-            return PhoneHost.Invoke(() => (WebBrowser)view.FindName("MMAdViewBrowser"));
+            return Named<WebBrowser>(view, "MMAdViewBrowser");
         }
 
         protected static string[][] Scripts(WebBrowser browser)

@@ -166,7 +166,7 @@ namespace Tests
             else
             {
                 Assert.True(PhoneHost.WaitFor(() => OpenPopups().Length == 1 && TORDEVAN.IsOverlayOpen));
-                WebBrowser overlayBrowser = PhoneHost.Invoke(() => (WebBrowser)((FrameworkElement)OpenPopups()[0].Child).FindName("MMOverlayViewBrowser"));
+                WebBrowser overlayBrowser = Named<WebBrowser>(OpenPopups()[0], "MMOverlayViewBrowser");
                 Assert.Equal(new Uri("http://ads.adserver.example/landing"), overlayBrowser.Source);
                 Assert.Contains(Events, e => e.Type == MMEventType.OverlayOpened);
                 return;

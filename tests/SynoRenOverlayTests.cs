@@ -41,13 +41,8 @@ namespace Tests
             browser.Notify("shouldOpen:http://ads.adserver.example/click/landing");
             Assert.True(PhoneHost.WaitFor(() => OpenPopups().Any(p => p.Name == "OverlayPopup") && TORDEVAN.IsOverlayOpen));
             overlay = OpenPopups().Single(p => p.Name == "OverlayPopup");
-            overlayBrowser = Named<WebBrowser>("MMOverlayViewBrowser");
+            overlayBrowser = Named<WebBrowser>(overlay, "MMOverlayViewBrowser");
             Assert.True(PhoneHost.WaitFor(() => Landing.Equals(overlayBrowser.Source)));
-        }
-
-        protected T Named<T>(string name)
-        {
-            return PhoneHost.Invoke(() => (T)overlay.FindName(name));
         }
     }
 
@@ -64,10 +59,10 @@ namespace Tests
             int begun = Storyboard.Begun.Count;
             Click("shouldShowTitlebar:true", "overlayTitle:Our offer", "shouldShowBottomBar:false", "shouldEnableBottomBar:false", "overlayTransition:" + transition + ";300");
 
-            Assert.Equal(Visibility.Visible, Named<Canvas>("titleBar").Visibility);
-            Assert.Equal("Our offer", Named<TextBlock>("titleTextBlock").Text);
-            Assert.Equal(Visibility.Collapsed, Named<Canvas>("bottomBar").Visibility);
-            Assert.False(Named<Button>("closeButton").IsEnabled);
+            Assert.Equal(Visibility.Visible, Named<Canvas>(overlay, "titleBar").Visibility);
+            Assert.Equal("Our offer", Named<TextBlock>(overlay, "titleTextBlock").Text);
+            Assert.Equal(Visibility.Collapsed, Named<Canvas>(overlay, "bottomBar").Visibility);
+            Assert.False(Named<Button>(overlay, "closeButton").IsEnabled);
             Assert.Equal(animation == null ? new string[0] : new[] { animation }, Storyboard.Begun.Skip(begun).ToArray());
             Assert.Contains(Events, e => e.Type == MMEventType.OverlayOpened);
         }
@@ -116,14 +111,14 @@ namespace Tests
             overlayBrowser.Notify("shouldVibrate:9000");
             overlayBrowser.Notify("CreateSwipeRectangle:ad,10,20,x,40");
             PhoneHost.WaitIdle();
-            Rectangle swipe = Named<Rectangle>("SwipeRectangle");
+            Rectangle swipe = Named<Rectangle>(overlay, "SwipeRectangle");
             Assert.Equal(Visibility.Collapsed, swipe.Visibility);
             overlayBrowser.Notify("CreateSwipeRectangle:ad,10,20,30,40");
             PhoneHost.WaitIdle();
 
-            Assert.Equal(Visibility.Visible, Named<Canvas>("titleBar").Visibility);
-            Assert.Equal("Hello", Named<TextBlock>("titleTextBlock").Text);
-            Assert.Equal(Visibility.Collapsed, Named<Canvas>("bottomBar").Visibility);
+            Assert.Equal(Visibility.Visible, Named<Canvas>(overlay, "titleBar").Visibility);
+            Assert.Equal("Hello", Named<TextBlock>(overlay, "titleTextBlock").Text);
+            Assert.Equal(Visibility.Collapsed, Named<Canvas>(overlay, "bottomBar").Visibility);
             Assert.Equal(TimeSpan.FromMilliseconds(5000), VibrateController.Vibrations.Skip(vibrations).Single());
             Assert.Equal(Visibility.Visible, swipe.Visibility);
             Assert.Equal(new[] { 10.0, 20, 30, 40 }, PhoneHost.Invoke(() => new[] { Canvas.GetLeft(swipe), Canvas.GetTop(swipe), swipe.Width, swipe.Height }));
@@ -133,7 +128,7 @@ namespace Tests
 
             overlayBrowser.Notify("shouldEnableBottomBar:false");
             PhoneHost.WaitIdle();
-            PhoneHost.Invoke(Named<Button>("closeButton").PerformClick);
+            PhoneHost.Invoke(Named<Button>(overlay, "closeButton").PerformClick);
             Assert.True(overlay.IsOpen);
             overlayBrowser.Notify("shouldCloseOverlay");
             Assert.True(PhoneHost.WaitFor(() => !overlay.IsOpen));
@@ -168,7 +163,7 @@ namespace Tests
             overlayBrowser.Navigate(new Uri("http://ads.example/click/landing"));
 
             Assert.True(PhoneHost.WaitFor(() => Requests(mark, "/redirect/landing").Length == 1));
-            Assert.True(PhoneHost.WaitFor(() => Landing.Equals(overlayBrowser.Source) && Named<Grid>("MMOverlayLoading").Visibility == Visibility.Collapsed));
+            Assert.True(PhoneHost.WaitFor(() => Landing.Equals(overlayBrowser.Source) && Named<Grid>(overlay, "MMOverlayLoading").Visibility == Visibility.Collapsed));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Tests
             banner.MMAdFailure += (s, e) => failure++;
             PhoneHost.Invoke(() => Layout.Children.Add(banner));
 
-            WebBrowser browser = PhoneHost.Invoke(() => (WebBrowser)banner.FindName("MMAdViewBrowser"));
+            WebBrowser browser = Named<WebBrowser>(banner, "MMAdViewBrowser");
             Assert.True(PhoneHost.WaitFor(() => browser.Html != null && browser.Html.Contains("ads.example/click/landing")));
             Assert.Equal(1, success);
             Assert.Equal("wellalin", Query(Requests(mark, "/getAd.php5").Single())["sdkapid"]);

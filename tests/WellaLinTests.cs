@@ -23,7 +23,7 @@ namespace Tests
         public WellaLinTests()
         {
             banner = Place(() => new wellaLin.MMAdView { Apid = "wl-apid", RefreshTimer = -1 });
-            bannerBrowser = PhoneHost.Invoke(() => (WebBrowser)banner.FindName("MMAdViewBrowser"));
+            bannerBrowser = Named<WebBrowser>(banner, "MMAdViewBrowser");
         }
 
         private Popup OpenOverlay()
@@ -32,11 +32,6 @@ namespace Tests
             bannerBrowser.Navigate(Landing);
             Assert.True(PhoneHost.WaitFor(() => OpenPopups().Length > before.Length));
             return OpenPopups().Except(before).Single();
-        }
-
-        private static T Named<T>(Popup overlay, string name)
-        {
-            return PhoneHost.Invoke(() => (T)((FrameworkElement)overlay.Child).FindName(name));
         }
 
         [Fact]
