@@ -47,6 +47,18 @@ namespace Tests
             Assert.True(PhoneHost.WaitFor(() => success == 3));
             PhoneHost.WaitIdle();
             Assert.Equal(3, success);
+
+            // An open overlay pauses the refresh; closing it resumes it.
+            int mark = Server.Requests.Length;
+            Named<WebBrowser>(banner, "MMAdViewBrowser").Navigate(new System.Uri("http://ads.example/click/landing"));
+            Assert.True(PhoneHost.WaitFor(() => OpenPopups().Length == 1));
+            PhoneHost.WaitIdle();
+            System.Windows.Threading.DispatcherTimer.Elapse(System.TimeSpan.FromSeconds(30));
+            Assert.False(PhoneHost.WaitFor(() => Requests(mark, "/getAd.php5").Length > 0, 500));
+            PhoneHost.PressBack();
+            PhoneHost.WaitIdle();
+            System.Windows.Threading.DispatcherTimer.Elapse(System.TimeSpan.FromSeconds(30));
+            Assert.True(PhoneHost.WaitFor(() => success == 4));
         }
     }
 }

@@ -54,8 +54,9 @@ namespace Tests
         [InlineData("shouldOverlay:false")]
         public void ScriptNoticesChooseWhereALinkOpens(string notice)
         {
-            int marketplace = 0, browser = 0;
+            int marketplace = 0, browser = 0, video = 0;
             banner.MMMarketplaceOpened += (s, e) => marketplace++;
+            banner.MMVideoPlayerOpened += (s, e) => video++;
             banner.MMBrowserOpened += (s, e) => browser++;
             bannerBrowser.Notify(notice);
             bannerBrowser.Navigate(Landing);
@@ -66,7 +67,10 @@ namespace Tests
                 Assert.Equal(1, marketplace);
             }
             else if (notice.StartsWith("shouldClickToMovie"))
+            {
                 Assert.Equal(Landing, Task<MediaPlayerLauncher>().Media);
+                Assert.Equal(1, video);
+            }
             else
             {
                 Assert.Equal(Uri.EscapeDataString(Landing.ToString()), Task<WebBrowserTask>().URL);

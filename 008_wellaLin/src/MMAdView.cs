@@ -508,6 +508,7 @@ namespace wellaLin
                     {
                         var mediaParam = new MediaPlayerLauncher();
                         mediaParam.Media = new Uri(e.Uri.ToString(), UriKind.Absolute);
+                        VideoPlayerEvent();
                         mediaParam.Show();
                     }
                     e.Cancel = true;
@@ -527,6 +528,7 @@ namespace wellaLin
                 {
                     var mediaParam = new MediaPlayerLauncher();
                     mediaParam.Media = new Uri(e.Uri.ToString(), UriKind.Absolute);
+                    VideoPlayerEvent();
                     mediaParam.Show();
                 }
                 else if (clickBehavior == CLICK_TO_MARKETPLACE)

@@ -268,9 +268,13 @@ namespace System.Windows.Controls.Primitives
                     EnterTree();
                 else
                     LeaveTree();
-                EventHandler handler = value ? Opened : Closed;
-                if (handler != null)
-                    handler(this, EventArgs.Empty);
+                // As Silverlight does: queued on the UI thread, raised after the work at hand.
+                Dispatcher.BeginInvoke(() =>
+                {
+                    EventHandler handler = value ? Opened : Closed;
+                    if (handler != null)
+                        handler(this, EventArgs.Empty);
+                });
             }
         }
 
