@@ -177,6 +177,7 @@ namespace Tests
             Assert.Equal(Visibility.Visible, banner.Visibility);
             Tap(banner);
             Assert.Equal(new[] { "NewAd", "AdEngaged" }, Notices());
+            Assert.Equal("unit", provider.AdUnit);
 
             banner = Rotate<Microsoft.Advertising.Mobile.UI.AdControl>(new CYNOVIA.Phone.Ads.PubCenter.PubCenterAdProvider { Application = "app", AdUnit = "nofill", CountryCode = "DE" });
             Assert.Equal(Visibility.Collapsed, banner.Visibility);

@@ -32,7 +32,7 @@ namespace Tests
             Assembly sdk = typeof(TORDEVAN).Assembly;
             Reset(sdk.GetType("SynoRen.WP7.SDK.CachedAds.HandShake"), "sharedInstance", "<Apid>k__BackingField");
             Reset(sdk.GetType("SynoRen.WP7.SDK.CachedAds.CachedAd"), "cachedAdSet", "cachedAdList", "cachedAdListLoaded");
-            Reset(typeof(TORDEVAN), "getAuidOrHdidValue", "getMMdidValue");
+            Reset(typeof(TORDEVAN), "getAuidOrHdidValue", "getMMdidValue", "initialized");
             TORDEVAN.LogLevel = default(MMLogLevel);
             TORDEVAN.Demographic = null;
             TORDEVAN.Location = null;

@@ -20,12 +20,21 @@ namespace Tests
         public void GetAdSendsOneRequestWithTheViewDeviceDemographicAndLocationAndShowsTheAd()
         {
             TORDEVAN.Demographic = new MMDemographic { Age = "30", Keywords = "cars" };
-            TORDEVAN.Location = new GeoCoordinate(52.5, 13.25);
+            TORDEVAN.Location = new GeoCoordinate(52.5, 13.25) { Altitude = 519.5 };
             MMBannerAdView banner = Banner();
             banner.Acid = "acid-1";
             int mark = Server.Requests.Length;
 
-            Assert.Null(GetAd(banner, "banner"));
+            // A phone set to a culture whose decimal separator is a comma.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Null(GetAd(banner, "banner"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
             Dictionary<string, string> query = Query(Requests(mark, "/getAd.php5").Single());
             Assert.Equal("banner", query["sdkapid"]);
@@ -38,7 +47,7 @@ namespace Tests
             Assert.Equal("30", query["age"]);
             Assert.Equal("cars", query["kw"]);
             Assert.Equal("true", query["loc"]);
-            Assert.Equal(52.5.ToString(), query["lat"]);
+            Assert.Equal(new[] { "52.5", "13.25", "519.5" }, new[] { query["lat"], query["long"], query["alt"] });
             Assert.False(query.ContainsKey("gender"));
             Assert.True(PhoneHost.WaitFor(() => Scripts(Browser(banner)).Any(c => c[0] == "__SetMMAdDivContent__" && c[1].Contains("click/landing"))));
             Assert.Contains(Events, e => e.Type == MMEventType.GetAdSuccess);
@@ -214,6 +223,11 @@ namespace Tests
             Assert.Equal(TimeSpan.FromMilliseconds(300), VibrateController.Vibrations.Skip(vibrations).Single());
             int mark = Server.Requests.Length;
             Assert.Null(GetAd(banner, "banner"));
+            Assert.Equal("Stand-in browser", Query(Requests(mark, "/getAd.php5").Single())["ua"]);
+
+            // Another view does not bring back the default user agent.
+            mark = Server.Requests.Length;
+            Assert.Null(GetAd(Banner(), "banner"));
             Assert.Equal("Stand-in browser", Query(Requests(mark, "/getAd.php5").Single())["ua"]);
         }
     }

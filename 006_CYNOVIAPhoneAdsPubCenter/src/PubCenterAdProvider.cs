@@ -46,7 +46,7 @@ namespace CYNOVIA.Phone.Ads.PubCenter
             // In test mode the fixed test application and unit are used in place of the configured
             // values. A blank or whitespace CountryCode is passed as null rather than as an empty
             // region.
-            var control = new AdControl(IsTest ? "test_client" : Application, AdUnit = IsTest ? "TextAd" : AdUnit, true)
+            var control = new AdControl(IsTest ? "test_client" : Application, IsTest ? "TextAd" : AdUnit, true)
                               {
                                   Height = 80, 
                                   Width = 480,

@@ -489,8 +489,6 @@ namespace SynoRen.WP7.SDK
         /// </summary>
         internal static void Initialize()
         {
-            // The initialized flag is checked here but never set in this method, so every call
-            // re-reads the device properties.
             if (initialized)
                 return;
 
@@ -513,6 +511,7 @@ namespace SynoRen.WP7.SDK
             Verbose.WriteLine("Device Type: {0}", Environment.DeviceType.ToString());
             Verbose.WriteLine("Environment: {0}", env);
             Verbose.WriteLine("UserAgent: {0}", UserAgent);
+            initialized = true;
         }
 
         /// <summary>
@@ -566,15 +565,14 @@ namespace SynoRen.WP7.SDK
             // Set the geolocation if provided
             if (Location != null && !Location.IsUnknown)
             {
-                // Values use the current culture's number format, so the decimal separator may be
-                // a comma on some devices.
-                map["lat"] = Location.Latitude.ToString();
-                map["long"] = Location.Longitude.ToString();
-                map["ha"] = Location.HorizontalAccuracy.ToString();
-                map["va"] = Location.VerticalAccuracy.ToString();
-                map["spd"] = Location.Speed.ToString();
-                map["brg"] = Location.Course.ToString();
-                map["alt"] = Location.Altitude.ToString();
+                // Values use the invariant culture's number format: the decimal separator is a point.
+                map["lat"] = Location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                map["long"] = Location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                map["ha"] = Location.HorizontalAccuracy.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                map["va"] = Location.VerticalAccuracy.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                map["spd"] = Location.Speed.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                map["brg"] = Location.Course.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                map["alt"] = Location.Altitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // Sent as the absolute millisecond count taken when Location was set, not as
                 // elapsed time.
                 map["tslr"] = LocationTime.ToString();
