@@ -657,6 +657,7 @@ namespace SynoRen.WP7.SDK
     /// </summary>
     internal void Display()
     {
+      TORDEVAN.DisplayStartedEvent(this);
       if (AdType == MMAdType.MMFullScreenAdLaunch && fetchedContentLaunch != null)
       {
         DisplayAd((string)fetchedContentLaunch, true);
