@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Device.Location;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
@@ -54,11 +56,26 @@ namespace Tests
         }
 
         [Fact]
-        public void GetAdFailsWithoutFillOnBadContentWithoutApidAndWithin15Seconds()
+        public void GetAdFailsWithoutFillOnBadContentOrNetworkWithoutApidAndWithin15Seconds()
         {
             Assert.Equal(MMErrorCode.RequestNotFilled, GetAd(Banner(), "unknown-apid").Code);
             Assert.Equal(MMErrorCode.RequestBadResponse, GetAd(Banner(), "plain").Code);
             Assert.Contains(Events, e => e.Type == MMEventType.GetAdFailure && e.Exception.Code == MMErrorCode.RequestNotFilled);
+
+            // No server answers: the request still gets its answer.
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            closed.Stop();
+            WebRequest.DefaultWebProxy = new WebProxy("http://" + closed.LocalEndpoint);
+            try
+            {
+                Assert.Equal(MMErrorCode.RequestNotFilled, GetAd(Banner(), "banner").Code);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
 
             MMBannerAdView banner = Banner();
             MMException failure = null;

@@ -107,6 +107,7 @@ namespace Tests
         {
             Assert.Equal(Success("MMCache", "availableCachedVideos", "[]"), Call("MMCache.availableCachedVideos?x=1"));
             Assert.Equal(Success("MMCache", "cacheVideo", "\"Success.\""), Call("MMCache.cacheVideo?url=" + Uri.EscapeDataString("http://ads.adserver.example/creative/video-1.json")));
+            Assert.Equal(Success("MMCache", "cacheVideo", "\"Success.\""), Call("MMCache.cacheVideo?url=" + Uri.EscapeDataString("http://ads.adserver.example/creative/video-1.json")));
             Assert.Equal(Success("MMCache", "availableCachedVideos", "[\"video-1\"]"), Call("MMCache.availableCachedVideos?x=1"));
             Assert.Equal(Success("MMCache", "videoIdExists", "\"Success.\""), Call("MMCache.videoIdExists?videoId=video-1"));
             Assert.Contains("\"result\":\"0\"", Call("MMCache.videoIdExists?videoId=video-9"));
@@ -114,6 +115,10 @@ namespace Tests
             Assert.Equal(Success("MMCache", "playCachedVideo", "\"Success.\""), Call("MMCache.playCachedVideo?videoId=video-1"));
             Assert.True(PhoneHost.WaitFor(() => PhoneHost.Frame.Content.GetType().Name == "CachedVideoPage"));
             Assert.NotEqual(0, OpenPopups().Single(p => p.Name == "OverlayPopup").HorizontalOffset);
+
+            // A call that needs no arguments comes without a query.
+            overlayBrowser.Notify("http://tordevan.MMInterstitial.close");
+            Assert.True(PhoneHost.WaitFor(() => PhoneHost.Frame.Content == Page));
         }
 
         [Fact]

@@ -152,6 +152,9 @@ namespace Tests
             string[][] scripts = Scripts(overlayBrowser);
             Assert.Equal(5, scripts.Count(c => c[0] == "didAccelerate"));
             Assert.Single(scripts, c => c[0] == "didShake");
+
+            PhoneHost.PressBack();
+            Assert.Equal(running, Accelerometer.Running);
         }
 
         [Fact]

@@ -136,6 +136,7 @@ namespace Tests
             File.Delete(Cached("video-1", "button-1.png"));
             Assert.Equal(MMErrorCode.DisplayAdNotFound, DisplayError(ad));
 
+            File.WriteAllText(Cached("video-1", "ad.json"), "{");
             Assert.Null(Fetch(ad, "video"));
             Assert.True(PhoneHost.Invoke(ad.IsAdAvailable));
             MMAdView.ResetCache();

@@ -68,7 +68,7 @@ namespace SynoRen.WP7.SDK
 
                     var __onload__;
                     window.attachEvent = function(evt, fun) {
-                        if(evt.toUpperCase === 'onload')
+                        if(evt.toLowerCase() === 'onload')
                         {
                             __onload__ = fun;
                             window.external.notify('attachEvent');
@@ -118,7 +118,7 @@ namespace SynoRen.WP7.SDK
 
                     function __UnloadScripts__() {
 	                    var x = document.getElementsByTagName('script');	 
-	                    for(var i = 0; i < x.length; i++)
+	                    for(var i = x.length - 1; i >= 0; i--)
 	                    {
 		                    if(x[i].getAttribute('id') != '__MMAdScript__')
 			                    x[i].parentNode.removeChild(x[i]);
@@ -271,9 +271,9 @@ namespace SynoRen.WP7.SDK
     }
     private void ClickAdCallback(object sender, EventArgs e)
     {
-      // When the redirect worker reports handled, the redirect has already been dealt with, so
-      // neither the overlay nor the browser is opened.
-      if (navigateRedirectsWorkerClick.handled)
+      // When the redirect worker reports handled, the redirect has already been dealt with, and
+      // when it failed there is no landing page, so neither the overlay nor the browser is opened.
+      if (navigateRedirectsWorkerClick.handled || navigateRedirectsWorkerClick.redirectionUri == null)
         return;
       if (adSettings.shouldLaunchToOverlay)
         Deployment.Current.Dispatcher.BeginInvoke(() =>

@@ -263,8 +263,10 @@ namespace SynoRen.WP7.SDK
 
 
             // Do additional cleanup which consists of removing the event handlers
-            // for the back button.
+            // for the back button and stopping the accelerometer the ad asked for.
             mainPage.BackKeyPress -= backKeyPressHandler;
+            if (this.accelerometer != null)
+                this.accelerometer.Stop();
         }
 
         // /// Overlay opened event handler.

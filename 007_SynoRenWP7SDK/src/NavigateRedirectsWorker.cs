@@ -281,6 +281,7 @@ namespace SynoRen.WP7.SDK
 							if (response != null)
 							{
 								string redirectTo = response.Headers["Location"];
+								response.Close();
 								redirectionUri = redirectTo.StartsWith("/") ? new Uri(redirectionUri, redirectTo) : new Uri(redirectTo);
 							}
 							HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(redirectionUri);
@@ -297,6 +298,10 @@ namespace SynoRen.WP7.SDK
 							{
 								lock (this) redirecting = false;
 								redirectionUri = null;
+								content = null;
+								// The caller still learns that the navigation is over, with nothing to show.
+								if (done != null)
+									done(this, null);
 								return;
 							}
 							break;
@@ -409,6 +414,8 @@ namespace SynoRen.WP7.SDK
                 }
 					else
 						redirectionUri = null;
+				if (response != null)
+					response.Close();
 				lock (this) redirecting = false;
                     
 				// Notify caller (doing in a non-UI thread)

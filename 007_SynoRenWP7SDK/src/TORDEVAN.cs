@@ -211,6 +211,7 @@ namespace SynoRen.WP7.SDK
                 HttpWebRequest request = (HttpWebRequest)result.AsyncState;
                 HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result);
                 statusCode = response.StatusCode;
+                response.Close();
             }
             catch (Exception e)
             {

@@ -328,6 +328,7 @@ namespace SynoRen.WP7.SDK.Bridge
 								FrameworkDispatcher.Update();
 
 								soundEffect.Play();
+								return EVBETIAResponse.ResponseWithSuccess();
 							}
 						}
 					}
@@ -540,6 +541,7 @@ namespace SynoRen.WP7.SDK.Bridge
 
 								// Failsafe if the video is already cached don't run the background worker
 								// It will destroy the downloaded file if the cached version is on disk.
+								// An ad already on disk is cached, so the call succeeds.
 								
 								if (!CachedAd.IsCachedAdOnDisk(caVideo.VideoAd.Id))
 								{
@@ -549,6 +551,10 @@ namespace SynoRen.WP7.SDK.Bridge
 									downloadEvent.WaitOne();
 									downloadEvent.Reset();
 									caVideo.DownloadCompleted -= CacheAdEvent;
+								}
+								else
+								{
+									downloadAdSuccess = true;
 								}
 							}
 						}

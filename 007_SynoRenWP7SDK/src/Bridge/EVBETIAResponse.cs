@@ -118,10 +118,11 @@ namespace SynoRen.WP7.SDK.Bridge
                 return string.Format ("{{\"class\":\"{0}\",\"call\":\"{1}\",\"result\":\"{2}\",\"response\":{3}}}",
                                       ClassName, MethodName, Result, Response);
             } else {
-                // Result is quoted as text, so ResponseWithSuccess() with class and call set gives
-                // "result":"1","response":"Success.".
-                return string.Format ("{{\"class\":\"{0}\",\"call\":\"{1}\",\"result\":\"{2}\",\"response\":\"{3}\"}}",
-                                      ClassName, MethodName, Result, Response);
+                // Result is quoted as text, and Response is written as a JSON string with its quotes,
+                // backslashes and line breaks escaped, so ResponseWithSuccess() with class and call
+                // set gives "result":"1","response":"Success.".
+                return string.Format ("{{\"class\":\"{0}\",\"call\":\"{1}\",\"result\":\"{2}\",\"response\":{3}}}",
+                                      ClassName, MethodName, Result, JSONHelper.Serialize<string> (Response));
             }
         }
     }

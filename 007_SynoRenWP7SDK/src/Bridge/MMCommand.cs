@@ -47,10 +47,10 @@ namespace SynoRen.WP7.SDK.Bridge
 
 
                 arguments = new Dictionary<string, string>();
-                string[] queryStringPairs = uri.Query.Substring(1).Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string[] queryStringPairs = (uri.Query.Length > 0 ? uri.Query.Substring(1) : "").Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 foreach (string queryStringPair in queryStringPairs)
                 {
-                    string[] queryStringKV = queryStringPair.Split("=".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    string[] queryStringKV = queryStringPair.Split("=".ToCharArray(), 2);
                     if (queryStringKV.Length < 2)
                         continue;
 
@@ -105,7 +105,13 @@ namespace SynoRen.WP7.SDK.Bridge
                 return;
 
             try {
-                EVBETIAResponse response = (EVBETIAResponse) this.method.Invoke((EVBETIAObject)Activator.CreateInstance(type), new Object[] { arguments });
+                EVBETIAResponse response = null;
+                try {
+                    response = (EVBETIAResponse) this.method.Invoke((EVBETIAObject)Activator.CreateInstance(type), new Object[] { arguments });
+                } catch (TargetInvocationException ex) {
+                    // A method that throws is answered with the error response below.
+                    TORDEVAN.Error.WriteLine("Exception while executing javascript call " + method.Name + " " + ex.InnerException.Message);
+                }
                 if (callback != null && callback.Length > 0) {
 
                     if (!IsCallbackName(callback))

@@ -16,13 +16,14 @@ namespace SynoRen.WP7.SDK.Bridge
 
         public EVBETIAResponse show(Dictionary<string, string> arguments)
         {
-            if(!arguments.ContainsKey("url"))
+            Uri url;
+            if(!arguments.ContainsKey("url") || !Uri.TryCreate(arguments["url"], UriKind.Absolute, out url))
                 return null;
             
             Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                 if (MMOverlayView.CurrentOverlay != null)
                 {
-                    MMOverlayView.CurrentOverlay.MMOverlayViewBrowser.Navigate(new Uri(arguments["url"]));
+                    MMOverlayView.CurrentOverlay.MMOverlayViewBrowser.Navigate(url);
                 }
                 else
                 {
@@ -32,7 +33,7 @@ namespace SynoRen.WP7.SDK.Bridge
 
                     MMAdView.AdSettings adSettings = new MMAdView.AdSettings();
                     adSettings.Reset();
-                    new MMOverlayView(rootPage, adSettings) { MMOverlayViewBrowser = { Source = new Uri(arguments["url"]) } }.Open();
+                    new MMOverlayView(rootPage, adSettings) { MMOverlayViewBrowser = { Source = url } }.Open();
                 }
             });
 

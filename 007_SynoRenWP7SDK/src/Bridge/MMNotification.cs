@@ -32,12 +32,17 @@ namespace SynoRen.WP7.SDK.Bridge
         
         public EVBETIAResponse vibrate(Dictionary<string, string> arguments)
         {
-            if(!arguments.ContainsKey("duration"))
+            int duration;
+            if(!arguments.ContainsKey("duration") || !int.TryParse(arguments["duration"], out duration))
                 return null;
                         
 
             Deployment.Current.Dispatcher.BeginInvoke(delegate() {
-                VibrateController.Default.Start(TimeSpan.FromSeconds(int.Parse(arguments["duration"])) );
+                try {
+                    VibrateController.Default.Start(TimeSpan.FromSeconds(duration) );
+                } catch (ArgumentOutOfRangeException) {
+                    TORDEVAN.Debug.WriteLine("SynoRen: Vibration duration out of range: {0}", duration);
+                }
             });
             return EVBETIAResponse.ResponseWithSuccess();
         }

@@ -115,7 +115,7 @@ namespace SynoRen.WP7.SDK.CachedAds
                             isolatedStorageFile.CreateDirectory(_CacheDirectory);
                         }
 
-                        return isolatedStorageFile.ToString();
+                        return _CacheDirectory;
                     }
                 }
             }
@@ -620,7 +620,9 @@ namespace SynoRen.WP7.SDK.CachedAds
 
                 lock (downloadLock)
                 {
-                    if (toDownload > 0)
+                    // A last response that came in before this point has raised DownloadCompleted
+                    // already.
+                    if (toDownload > 0 || Downloaded)
                     {
                         return;
                     }
@@ -654,8 +656,7 @@ namespace SynoRen.WP7.SDK.CachedAds
             HttpWebRequest request = (HttpWebRequest)result.AsyncState;
             try
             {
-                WebResponse response = request.EndGetResponse(result);
-
+                using (WebResponse response = request.EndGetResponse(result))
                 if (response.ContentLength > 0)
                 {
                     // Figure out what file this (image or video) is for from the request URI.
@@ -780,7 +781,7 @@ namespace SynoRen.WP7.SDK.CachedAds
 
         /// <summary>
         /// Carries the view count and deferred time from the stored copy into this newer ad data,
-        /// so fresh data does not reset them. If there is no ad.json, nothing changes.
+        /// so fresh data does not reset them. If there is no readable ad.json, nothing changes.
         /// </summary>
         internal void UpdateWithSavedAd()
         {
@@ -789,7 +790,10 @@ namespace SynoRen.WP7.SDK.CachedAds
                 return;
             }
             CachedAd adOnDisk = CachedAd.Load(VideoAd.Id);
-            VideoAd.UpdatedWithSavedAd(adOnDisk.VideoAd);
+            if (adOnDisk != null)
+            {
+                VideoAd.UpdatedWithSavedAd(adOnDisk.VideoAd);
+            }
         }
 
         #endregion

@@ -176,7 +176,9 @@ class CachedVideoAdButton {
         try {
             using(IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication()) {
                 BitmapImage img = new BitmapImage();
-                img.SetSource(isoFile.OpenFile(ad.Directory + "\\" + ImageFileName, FileMode.Open));
+                using(IsolatedStorageFileStream stream = isoFile.OpenFile(ad.Directory + "\\" + ImageFileName, FileMode.Open)) {
+                    img.SetSource(stream);
+                }
                 returnImage = new Image();
                 returnImage.Source = img;
                 Canvas.SetLeft(returnImage, X);

@@ -29,8 +29,8 @@ namespace SynoRen.WP7.SDK.CachedAds
         /// <param name="activity">A valid URL to be called</param>
         internal static void LogEvent(string activity)
         {
-            // Only failures while creating or starting the request are caught; the response is
-            // ignored.
+            // Failures while creating or starting the request are caught here; the response is
+            // closed unread in LogEventCallback.
             try
             {
                 TORDEVAN.Verbose.WriteLine("Logging event to: " + activity);
@@ -47,11 +47,20 @@ namespace SynoRen.WP7.SDK.CachedAds
         }
 
         /// <summary>
-        /// The HTTP GET callback that does nothing.
+        /// The HTTP GET callback: it ends the request and closes the response, whose content is
+        /// ignored; a failed request is only logged.
         /// </summary>
         /// <param name="result"></param>
         public static void LogEventCallback(IAsyncResult result)
         {
+            try
+            {
+                ((HttpWebRequest)result.AsyncState).EndGetResponse(result).Close();
+            }
+            catch (Exception e)
+            {
+                TORDEVAN.Error.WriteLine("An error occurred while logging an event.", e);
+            }
         }
 
         /// <summary>

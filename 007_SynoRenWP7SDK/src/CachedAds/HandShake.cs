@@ -256,8 +256,7 @@ namespace SynoRen.WP7.SDK.CachedAds
       try
       {
         HttpWebRequest request = (HttpWebRequest)result.AsyncState;
-        HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result);
-
+        using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result))
         if (response.ContentLength > 0)
         {
           byte[] bytes = new byte[response.ContentLength];
