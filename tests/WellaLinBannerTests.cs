@@ -11,10 +11,12 @@ namespace Tests
         public void PlacedBannerRequestsOnLoadShowsTheAdAndCallsForAnotherOnDemand()
         {
             int mark = Server.Requests.Length;
-            int success = 0, failure = 0;
+            int success = 0, failure = 0, offUiThread = 0;
             wellaLin.MMAdView banner = PhoneHost.Invoke(() => new wellaLin.MMAdView { Apid = "wellalin" });
             banner.MMAdSuccess += (s, e) => success++;
             banner.MMAdFailure += (s, e) => failure++;
+            banner.MMAdSuccess += (s, e) => offUiThread += System.Windows.Deployment.Current.Dispatcher.CheckAccess() ? 0 : 1;
+            banner.MMAdFailure += (s, e) => offUiThread += System.Windows.Deployment.Current.Dispatcher.CheckAccess() ? 0 : 1;
             PhoneHost.Invoke(() => Layout.Children.Add(banner));
 
             WebBrowser browser = Named<WebBrowser>(banner, "MMAdViewBrowser");
@@ -26,6 +28,7 @@ namespace Tests
             banner.CallForAd();
             Assert.True(PhoneHost.WaitFor(() => failure == 1));
             Assert.Equal(2, Requests(mark, "/getAd.php5").Length);
+            Assert.Equal(0, offUiThread);
         }
     
         [Fact]

@@ -81,6 +81,28 @@ namespace Tests
         }
 
         [Fact]
+        public void MarketplaceAndMovieNoticesAndLinksOpenOnlyTheirTarget()
+        {
+            int video = 0;
+            banner.MMVideoPlayerOpened += (s, e) => video++;
+
+            bannerBrowser.Notify("shouldOpenMarketplace:http://market.example/app");
+            Assert.Equal(Uri.EscapeDataString("http://market.example/app"), Task<WebBrowserTask>().URL);
+            bannerBrowser.Notify("shouldOpenMovie:http://movie.example/clip.mp4");
+            Assert.Equal(new Uri("http://movie.example/clip.mp4"), Task<MediaPlayerLauncher>().Media);
+            bannerBrowser.Navigate(new Uri("http://landing.example/clip.wmv"));
+            Assert.True(PhoneHost.WaitFor(() => video == 1));
+            PhoneHost.WaitIdle();
+            Assert.Empty(OpenPopups());
+
+            // A relative link opens in the overlay.
+            bannerBrowser.Notify("shouldOpen:offer.html");
+            Assert.True(PhoneHost.WaitFor(() => OpenPopups().Length == 1));
+            WebBrowser overlayBrowser = Named<WebBrowser>(OpenPopups()[0], "MMOverlayViewBrowser");
+            Assert.True(PhoneHost.WaitFor(() => new Uri("offer.html", UriKind.Relative).Equals(overlayBrowser.Source)));
+        }
+
+        [Fact]
         public void OverlayHidesTheAppBarUntilClosedByButtonOrBackKey()
         {
             ApplicationBar bar = new ApplicationBar { IsVisible = true };
@@ -120,10 +142,13 @@ namespace Tests
             string[] touches = overlayBrowser.ScriptCalls.Where(c => c[0] == "touchWrapper").Select(c => c[1]).ToArray();
             Assert.Equal(new[] { "type=touchstart&pageX=1&pageY=2", "type=touchmove&pageX=30&pageY=40", "type=touchend&pageX=30&pageY=40" }, touches);
             Assert.IsType<Rectangle>(swipe.Child);
+
+            PhoneHost.PressBack();
+            Assert.True(PhoneHost.WaitFor(() => OpenPopups().Length == 0));
         }
 
         [Fact]
-        public void AccelerometerRunsBetweenShouldAccelerateAndStop()
+        public void AccelerometerRunsBetweenShouldAccelerateAndStopOrClose()
         {
             Popup overlay = OpenOverlay();
             WebBrowser overlayBrowser = Named<WebBrowser>(overlay, "MMOverlayViewBrowser");
@@ -133,9 +158,16 @@ namespace Tests
             overlayBrowser.Notify("shouldAccelerate");
             Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == running + 1));
             Accelerometer.Report(0.1, 0.2, 0.3);
-            Assert.Contains(overlayBrowser.ScriptCalls, c => c[0] == "accelerometerCallback");
+            Assert.True(PhoneHost.WaitFor(() => overlayBrowser.ScriptCalls.Any(c => c[0] == "accelerometerCallback")));
 
             overlayBrowser.Notify("stopAccelerometer");
+            Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == running));
+
+            overlayBrowser.Notify("shouldAccelerate");
+            overlayBrowser.Notify("shouldAccelerate");
+            PhoneHost.WaitIdle();
+            Assert.Equal(running + 1, Accelerometer.Running);
+            PhoneHost.PressBack();
             Assert.True(PhoneHost.WaitFor(() => Accelerometer.Running == running));
         }
     }

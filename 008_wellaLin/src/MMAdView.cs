@@ -348,7 +348,7 @@ namespace wellaLin
             }
             if (Keywords != null)
             {
-                adCallUrl += "&kw=" + Keywords;
+                adCallUrl += "&kw=" + HttpUtility.UrlEncode(Keywords);
             }
             if (Latitude != null)
             {
@@ -427,22 +427,25 @@ namespace wellaLin
                 response = ((HttpWebRequest) result.AsyncState).EndGetResponse(result);
                 Debug.WriteLine("Northwind Ads: Content length: {0} -- Content Type: {1}", response.ContentLength,
                                 response.ContentType);
+                // The events are raised on the UI thread, where the app's handlers can touch its page.
                 if (response.ContentLength == 0)
                 {
-                    AdFailureEvent();
+                    Dispatcher.BeginInvoke(AdFailureEvent);
                 }
                 else
                 {
-                    AdSuccessEvent();
+                    Dispatcher.BeginInvoke(AdSuccessEvent);
                 }
                 streamResult = response.GetResponseStream();
                 reader = new StreamReader(streamResult);
                 string responseString = reader.ReadToEnd();
+                response.Close();
                 Dispatcher.BeginInvoke(() => DisplayAd(responseString));
             }
             catch (Exception e)
             {
                 Debug.WriteLine(e.Message);
+                Dispatcher.BeginInvoke(AdFailureEvent);
             }
         }
 
@@ -501,7 +504,7 @@ namespace wellaLin
             var mainPage = rootVisual.Content as PhoneApplicationPage;
             if (mainPage != null)
             {
-                if (e.Uri.AbsolutePath.EndsWith(".wmv") || e.Uri.AbsolutePath.EndsWith(".mp4"))
+                if (e.Uri != null && e.Uri.IsAbsoluteUri && (e.Uri.AbsolutePath.EndsWith(".wmv") || e.Uri.AbsolutePath.EndsWith(".mp4")))
                 {
                     Debug.WriteLine("Northwind Ads: Movie File, from the overlay");
                     if (e.Uri != null)
@@ -513,8 +516,7 @@ namespace wellaLin
                     }
                     e.Cancel = true;
                 }
-
-                if (clickBehavior == SHOULD_OVERLAY)
+                else if (clickBehavior == SHOULD_OVERLAY)
                 {
                     var _overlay = new MMOverlayView(mainPage);
                     _overlay.OverlayPopup.Closed += Overlay_Closed;
@@ -591,7 +593,7 @@ namespace wellaLin
                 }
 
 
-                if (e.Value.StartsWith("shouldOpen"))
+                if (e.Value.StartsWith("shouldOpen") && !e.Value.StartsWith("shouldOpenMarketplace") && !e.Value.StartsWith("shouldOpenMovie"))
                 {
                     alert("Northwind Ads: Interstitial");
                     clickBehavior = SHOULD_OVERLAY;

@@ -31,6 +31,7 @@ namespace wellaLin
 		private readonly Microsoft.Phone.Shell.IApplicationBar hiddenApplicationBar;
 		private readonly PhoneApplicationPage mainPage;
 		private Accelerometer accelerometer;
+		private readonly List<Popup> swipePopups = new List<Popup>();
 		
 		
 		public MMOverlayView(PhoneApplicationPage mp)
@@ -70,13 +71,16 @@ namespace wellaLin
 		{
 			string s = e.ToString();
 			
-			try {
-				// Script errors, such as a page lacking the callback, are logged and swallowed so
-				// sensor events keep flowing.
-				this.MMOverlayViewBrowser.InvokeScript("accelerometerCallback",s);
-			} catch (Exception ex) {
-				System.Diagnostics.Debug.WriteLine(ex.Message);
-			}
+			// Readings come on the sensor's thread, so the browser is called on the UI thread.
+			Dispatcher.BeginInvoke(() => {
+				try {
+					// Script errors, such as a page lacking the callback, are logged and swallowed so
+					// sensor events keep flowing.
+					this.MMOverlayViewBrowser.InvokeScript("accelerometerCallback",s);
+				} catch (Exception ex) {
+					System.Diagnostics.Debug.WriteLine(ex.Message);
+				}
+			});
 		}
 		
 		private void alert(string s)
@@ -108,6 +112,12 @@ namespace wellaLin
 			Microsoft.Phone.Controls.NavigatingEventArgs e)
 		{
 			alert("Contoso Ads: Overlay navigating to: " + e.Uri);
+			
+			// A missing or relative address is neither a video nor a marketplace link; the browser
+			// loads it.
+			if (e.Uri == null || !e.Uri.IsAbsoluteUri){
+				return;
+			}
 			
 			// Video links go to the media player and the browser's own navigation is cancelled.
 			if (e.Uri.AbsolutePath.EndsWith(".wmv") || e.Uri.AbsolutePath.EndsWith(".mp4")){
@@ -222,8 +232,8 @@ namespace wellaLin
 		        
 				// Add Rectangle to popup, set it visible
 				popup.Child = gray;
-				// Each notification opens a new popup; this class keeps no reference to it, so
-				// nothing here closes it with the overlay.
+				// Each notification opens a new popup; it is kept so that it closes with the overlay.
+				swipePopups.Add(popup);
 				popup.IsOpen = true;
 
 				
@@ -235,8 +245,11 @@ namespace wellaLin
 			}
 			
 			if (e.Value == "shouldAccelerate"){
-				// Each "shouldAccelerate" makes a new sensor and overwrites the field, so
-				// "stopAccelerometer" stops only the most recent one.
+				// Each "shouldAccelerate" stops the sensor made before and makes a new one, so
+				// "stopAccelerometer" stops the only one running.
+				if (accelerometer != null){
+					accelerometer.Stop();
+				}
 				accelerometer = new  Microsoft.Devices.Sensors.Accelerometer();
 				accelerometer.ReadingChanged += 
 					new EventHandler<AccelerometerReadingEventArgs>(Accelerometer_ReadingChanged);
@@ -266,6 +279,13 @@ namespace wellaLin
 		
 		private void OverlayPopup_Closed(object sender, EventArgs e)
 		{
+			// Whichever way the overlay closes, the ad's sensor and swipe rectangles go with it.
+			if (accelerometer != null){
+				accelerometer.Stop();
+			}
+			foreach (Popup swipePopup in swipePopups){
+				swipePopup.IsOpen = false;
+			}
 		}
 		
 		

@@ -1,7 +1,8 @@
 // Stand-in for Microsoft.Phone.Controls and System.Windows.Navigation: the WebBrowser without an
 // HTML or script engine, and the application frame with its pages. NavigateToString, Navigate and
 // Source raise Navigating (not for NavigateToString), Navigated and LoadCompleted on the UI thread;
-// InvokeScript records the call and returns null; Notify plays the page's window.external.notify.
+// InvokeScript, on the UI thread only as on the phone, records the call and returns null; Notify
+// plays the page's window.external.notify.
 // Frame.Navigate("/Assembly;component/Page.xaml?query") creates the page that the XAML's x:Class
 // names, fills its QueryString, calls OnNavigatedFrom/To and keeps a back stack.
 using System;
@@ -89,6 +90,8 @@ namespace Microsoft.Phone.Controls
 
         public object InvokeScript(string scriptName, params string[] args)
         {
+            if (!Dispatcher.CheckAccess())
+                throw new UnauthorizedAccessException("Invalid cross-thread access.");
             lock (ScriptCalls)
                 ScriptCalls.Add(new[] { scriptName }.Concat(args).ToArray());
             return null;
