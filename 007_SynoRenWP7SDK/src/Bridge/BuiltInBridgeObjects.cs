@@ -50,7 +50,7 @@ namespace SynoRen.WP7.SDK.Bridge
 			if (arguments.ContainsKey("sourceType"))
 			{
 				if ((arguments["sourceType"].Equals("Camera", StringComparison.OrdinalIgnoreCase) && IsCameraAvailable()) || 
-					(arguments["sourceType"].Equals("Photo Library") && IsPictureChooserAvailable()))
+					(arguments["sourceType"].Equals("Photo Library", StringComparison.OrdinalIgnoreCase) && IsPictureChooserAvailable()))
 				{
 					return EVBETIAResponse.ResponseWithSuccess();
 				}
@@ -93,6 +93,7 @@ namespace SynoRen.WP7.SDK.Bridge
 			{
 				image = new byte[e.ChosenPhoto.Length];
 				e.ChosenPhoto.Read(image, 0, image.Length);
+				e.ChosenPhoto.Dispose();
 				autoResetEvent.Set();
 			}
 			else
@@ -484,7 +485,7 @@ namespace SynoRen.WP7.SDK.Bridge
 					autoResetEvent.WaitOne();
 
 					var closure = annotationCallback.AsyncState;
-					HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)closure).EndGetResponse(annotationCallback);
+					using (HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)closure).EndGetResponse(annotationCallback))
 					if (response.ContentType != null) {
 						if (response.ContentType.Equals("application/json"))
 						{

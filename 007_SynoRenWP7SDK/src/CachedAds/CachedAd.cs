@@ -251,6 +251,8 @@ namespace SynoRen.WP7.SDK.CachedAds
         /// </summary>
         internal static String CachedAdList()
         {
+            // Under the lock, so a download callback does not change the set while it is read.
+            lock (cachedAdListLock)
             if (cachedAdList == null)
             {
                 if (!cachedAdListLoaded)
@@ -303,6 +305,7 @@ namespace SynoRen.WP7.SDK.CachedAds
         /// </summary>
         internal static String MapAcidToId(String acid)
         {
+            lock (cachedAdListLock)
             if (cachedAdSet != null && cachedAdSet.Count > 0)
             {
                 foreach (String id in cachedAdSet.Keys)

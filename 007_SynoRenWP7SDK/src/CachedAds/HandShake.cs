@@ -163,6 +163,9 @@ namespace SynoRen.WP7.SDK.CachedAds
         {
           TORDEVAN.Debug.WriteLine("Handshake expired, requesting new handshake from the server.");
           bool hdid = sharedInstance.Hdid;
+          // The expired handshake's refresh timer stops, so it no longer refreshes and saves.
+          HandShake expired = sharedInstance;
+          Deployment.Current.Dispatcher.BeginInvoke(() => { if (expired.refreshTimer != null) expired.refreshTimer.Stop(); });
           sharedInstance = new HandShake();
           sharedInstance.Init();
           sharedInstance.Hdid = hdid;
@@ -301,25 +304,29 @@ namespace SynoRen.WP7.SDK.CachedAds
             handShake.GALRAVIOShake.HandShakeCallback *= 1000;
             handShake.GALRAVIOShake.CreativeCacheTimeout *= 1000;
 
-            //Save the last videos from the old handshake to the new one so we keep that timer correct
-            foreach (string adType in TORDEVAN.GetAdTypeStrings())
+            //Save the last videos from the old handshake to the new one so we keep that timer correct;
+            //under the lock, so a view recorded meanwhile is not lost
+            lock (this)
             {
-              AdTypeHandShake newAdHandShake = handShake.GALRAVIOShake[adType];
-              AdTypeHandShake oldAdHandShake = GALRAVIOShake[adType];
-
-              if (newAdHandShake != null)
+              foreach (string adType in TORDEVAN.GetAdTypeStrings())
               {
-                if (oldAdHandShake != null)
+                AdTypeHandShake newAdHandShake = handShake.GALRAVIOShake[adType];
+                AdTypeHandShake oldAdHandShake = GALRAVIOShake[adType];
+
+                if (newAdHandShake != null)
                 {
-                  newAdHandShake.lastVideo = oldAdHandShake.lastVideo;
-                  newAdHandShake.downloading = oldAdHandShake.downloading;
+                  if (oldAdHandShake != null)
+                  {
+                    newAdHandShake.lastVideo = oldAdHandShake.lastVideo;
+                    newAdHandShake.downloading = oldAdHandShake.downloading;
+                  }
+
+                  newAdHandShake.VideoInterval *= 1000;
                 }
-
-                newAdHandShake.VideoInterval *= 1000;
               }
-            }
 
-            GALRAVIOShake = handShake.GALRAVIOShake;
+              GALRAVIOShake = handShake.GALRAVIOShake;
+            }
           }
 
           this.lastHandShake = TORDEVAN.CurrentTimeMillis();
