@@ -13,10 +13,8 @@ namespace Tests
             int mark = Server.Requests.Length;
             int success = 0, failure = 0, offUiThread = 0;
             wellaLin.MMAdView banner = PhoneHost.Invoke(() => new wellaLin.MMAdView { Apid = "wellalin" });
-            banner.MMAdSuccess += (s, e) => success++;
-            banner.MMAdFailure += (s, e) => failure++;
-            banner.MMAdSuccess += (s, e) => offUiThread += System.Windows.Deployment.Current.Dispatcher.CheckAccess() ? 0 : 1;
-            banner.MMAdFailure += (s, e) => offUiThread += System.Windows.Deployment.Current.Dispatcher.CheckAccess() ? 0 : 1;
+            banner.MMAdSuccess += (s, e) => { success++; offUiThread += System.Windows.Deployment.Current.Dispatcher.CheckAccess() ? 0 : 1; };
+            banner.MMAdFailure += (s, e) => { failure++; offUiThread += System.Windows.Deployment.Current.Dispatcher.CheckAccess() ? 0 : 1; };
             PhoneHost.Invoke(() => Layout.Children.Add(banner));
 
             WebBrowser browser = Named<WebBrowser>(banner, "MMAdViewBrowser");
