@@ -33,10 +33,10 @@ namespace SynoRen.WP7.SDK
     internal const string AD_BANNER_RECTANGLE = nameof(MMAdType.MMBannerAdRectangle);
     internal const string AD_FULLSCREEN_LAUNCH = nameof(MMAdType.MMFullScreenAdLaunch);
     internal const string AD_FULLSCREEN_TRANSITION = nameof(MMAdType.MMFullScreenAdTransition);
-    private MMAdType z;
-    private object aa;
-    private string ab;
-    private string ac;
+    private MMAdType adType;
+    private object userInfo;
+    private string acid;
+    private string mxsdk;
     private string html = null;
     private bool freshHtml = false;
     private string nextUrl;
@@ -177,10 +177,10 @@ namespace SynoRen.WP7.SDK
                     <div id='__MMAdDiv__' style='display:inline;'></div>
                 </body>
                 </html>";
-    public MMAdType AdType{ get { return z; } set { z = value; } }
-    public object UserInfo { get { return aa; } set { aa = value; } }
-    public string Acid { get { return ab; } set { ab = value; } }
-    public string Mxsdk { get { return ac; } set { ac = value; } }
+    public MMAdType AdType{ get { return adType; } set { adType = value; } }
+    public object UserInfo { get { return userInfo; } set { userInfo = value; } }
+    public string Acid { get { return acid; } set { acid = value; } }
+    public string Mxsdk { get { return mxsdk; } set { mxsdk = value; } }
     public MMAdView()
     {
       this.InitializeComponent();

@@ -226,10 +226,10 @@ namespace SynoRen.WP7.SDK
 			if(uri.Scheme.Equals("maps", StringComparison.OrdinalIgnoreCase)) {
 				return uri.LocalPath; // maps:Empire State Building or maps:Mountain View, CA
 			} else if(uri.Scheme.Equals("geo", StringComparison.OrdinalIgnoreCase)) {
-				string stcg = uri.AbsoluteUri.Remove(0,4);
-				if(stcg.IndexOf(';') > -1)
-					stcg = stcg.Remove(stcg.IndexOf(';'));
-				return stcg;
+				string searchTerm = uri.AbsoluteUri.Remove(0,4);
+				if(searchTerm.IndexOf(';') > -1)
+					searchTerm = searchTerm.Remove(searchTerm.IndexOf(';'));
+				return searchTerm;
 			} else if(uri.Host.Equals("maps.google.com", StringComparison.OrdinalIgnoreCase)) {
 				char[] separator1 = new char[] { '&' };
 				char[] separator2 = new char[] { '=' };
@@ -266,10 +266,10 @@ namespace SynoRen.WP7.SDK
 				// redirect. We will get a NotSupportedException in some cases which we need to not crash on.
 				// So do a special check for that.
 				// 
-				string extension = null;
+				string adType = null;
 				if (adView != null)
-					extension = adView.AdType.ToString();
-				if (!HandleUri(redirectionUri, extension, adView))
+					adType = adView.AdType.ToString();
+				if (!HandleUri(redirectionUri, adType, adView))
 				{
 					AsyncCallback cb = null;
 					autoResetEvent = new AutoResetEvent(false);
@@ -318,7 +318,7 @@ namespace SynoRen.WP7.SDK
 					}
 					MapTORDEVANUri(ref redirectionUri);
 					handled = true; // set this to true since don't have an intent to launch.
-					if (!HandleUri(redirectionUri, extension, adView))
+					if (!HandleUri(redirectionUri, adType, adView))
 					{
 						if (mode == Mode.Overlay && webBrowser != null)
 						{

@@ -25,12 +25,12 @@ namespace SynoRen.WP7.SDK
         private static Object busyLock;
         private CachedAd ad;
         private static bool busy;
-        private static String ap;
+        private static String currentDownload;
 
         /// <summary>
         /// Holds the id of the ad whose Download call is in progress, and is null otherwise.
         /// </summary>
-        internal static String CurrentDownload { get { return ap; } set { ap = value; } }
+        internal static String CurrentDownload { get { return currentDownload; } set { currentDownload = value; } }
 
         static PreCacheWorker()
         {

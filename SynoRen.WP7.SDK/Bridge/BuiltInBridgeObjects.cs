@@ -481,11 +481,10 @@ namespace SynoRen.WP7.SDK.Bridge
 					HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url);
 					request.AllowAutoRedirect = false;
 					request.Method = "GET";
-					var annotationCallback = request.BeginGetResponse((a) => autoResetEvent.Set(), request);
+					var asyncResult = request.BeginGetResponse((a) => autoResetEvent.Set(), request);
 					autoResetEvent.WaitOne();
 
-					var closure = annotationCallback.AsyncState;
-					using (HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)closure).EndGetResponse(annotationCallback))
+					using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult))
 					if (response.ContentType != null) {
 						if (response.ContentType.Equals("application/json"))
 						{
@@ -509,30 +508,28 @@ namespace SynoRen.WP7.SDK.Bridge
 							}
 							else
 							{
-								List<byte[]> resultOffset= new List<byte[]>();
+								List<byte[]> chunks = new List<byte[]>();
 								int byteCount = 0;
 								int count;
-								byte[] responseBytes;
 								Stream responseStream = response.GetResponseStream();
-								byte[] taBuffer = new byte[1024];
-			                    while ((count = responseStream.Read(taBuffer, 0, 1024)) > 0)
+								byte[] readBuffer = new byte[1024];
+			                    while ((count = responseStream.Read(readBuffer, 0, 1024)) > 0)
 			                    {
 			                        byteCount += count;
-									Array.Resize(ref taBuffer, count);
-			                        resultOffset.Add(taBuffer);
-									taBuffer = new byte[1024];
+									Array.Resize(ref readBuffer, count);
+			                        chunks.Add(readBuffer);
+									readBuffer = new byte[1024];
 			                    }
 			                    if (byteCount > 0)
 			                    {
-			                        byte[] taResultData = new byte[byteCount];
+			                        byte[] responseData = new byte[byteCount];
 			                        int copyOffset = 0;
-			                        foreach(byte[] taOffsetData in resultOffset)
+			                        foreach(byte[] chunk in chunks)
 			                        {
-			                            responseBytes = taOffsetData;
-			                            Buffer.BlockCopy(responseBytes, 0, taResultData, copyOffset, responseBytes.Length);
-			                            copyOffset += responseBytes.Length;
+			                            Buffer.BlockCopy(chunk, 0, responseData, copyOffset, chunk.Length);
+			                            copyOffset += chunk.Length;
 			                        }
-							        responseResult = Encoding.UTF8.GetString(taResultData, 0, byteCount);
+							        responseResult = Encoding.UTF8.GetString(responseData, 0, byteCount);
 			                    }
 							}
 
