@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Resources;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
-using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 using System.Diagnostics;
@@ -44,7 +43,7 @@ namespace SynoRen.WP7.SDK
     internal static bool tileScheduleRunning = false;
     internal static string MacId { get; set; }
     private AdSettings adSettings = default(AdSettings);
-    protected Color backgroundColor = (Color)((SolidColorBrush)Application.Current.Resources["PhoneBackgroundBrush"]).Color;
+    protected Color backgroundColor = ((SolidColorBrush)Application.Current.Resources["PhoneBackgroundBrush"]).Color;
     private bool webBrowserReady = false;
     private MMRequest deferredRequest = null;
     private NavigateRedirectsWorker navigateRedirectsWorkerClick;

@@ -87,7 +87,7 @@ namespace SynoRen.WP7.SDK
             {
                 // The property is looked up by reflection, so the browser is only given
                 // geolocation when the running platform has it.
-                var geoLocationProp = ((object)this.MMAdViewBrowser).GetType().GetProperty("IsGeolocationEnabled");
+                var geoLocationProp = this.MMAdViewBrowser.GetType().GetProperty("IsGeolocationEnabled");
                 if (geoLocationProp != null)
                     geoLocationProp.SetValue(this.MMAdViewBrowser, true, null);
 

@@ -418,7 +418,6 @@ namespace SynoRen.WP7.SDK
                 // last position and visibility.
                 if (parts.Length < 5)
                     return;
-                string avdId = parts[0];
                 int left;
                 int top;
                 int width;

@@ -284,12 +284,12 @@ namespace SynoRen.WP7.SDK
 								response.Close();
 								redirectionUri = redirectTo.StartsWith("/") ? new Uri(redirectionUri, redirectTo) : new Uri(redirectTo);
 							}
-							HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(redirectionUri);
+							HttpWebRequest request = WebRequest.CreateHttp(redirectionUri);
 							request.AllowAutoRedirect = false;
 							request.Method = "GET";
 							IAsyncResult r = request.BeginGetResponse(cb ?? (cb = a => autoResetEvent.Set()), request);
 							autoResetEvent.WaitOne();
-							response = (HttpWebResponse)((HttpWebRequest)r.AsyncState).EndGetResponse(r);
+							response = (HttpWebResponse)request.EndGetResponse(r);
 							contentType = response.Headers["Content-Type"];
 						}
 						catch (Exception e)
@@ -344,7 +344,7 @@ namespace SynoRen.WP7.SDK
 								{
 									int totalRead = 0;
 									byte[] tmpbuffer = new byte[contentLength];
-									Stream responseStream = response.GetResponseStream();;
+									Stream responseStream = response.GetResponseStream();
 									while (totalRead < contentLength)
 									{
 										int read = responseStream.Read(tmpbuffer, totalRead, contentLength - totalRead);

@@ -78,7 +78,7 @@ namespace SynoRen.WP7.SDK
                             // Blocks the pool thread until the response callback fires, which
                             // turns the asynchronous request into a sequential one.
                             autoResetEvent.WaitOne();
-                            using (HttpWebResponse resp = (HttpWebResponse)((HttpWebRequest)asyncResult.AsyncState).EndGetResponse(asyncResult))
+                            using (HttpWebResponse resp = (HttpWebResponse)req.EndGetResponse(asyncResult))
                             if (resp.ContentType != null) {
                                 // Only an exact "application/json" content type is read; anything
                                 // with a charset suffix is skipped.

@@ -313,7 +313,7 @@ namespace SynoRen.WP7.SDK.Bridge
 
 		public EVBETIAResponse playSound(Dictionary<string, string> arguments)
 		{
-			if (arguments.ContainsKey("path") && arguments.ContainsKey("path"))
+			if (arguments.ContainsKey("path"))
 			{
 				var path = MMFileManager.FixPath(arguments["path"]);
 				try
@@ -719,7 +719,7 @@ namespace SynoRen.WP7.SDK.Bridge
 			info.SdkVersion = "4.5.0-12.04.27.wsl";
 			info.Platform = "Windows Phone 7";
 			info.Version = Environment.OSVersion.ToString();
-			info.Device = ((string)DeviceExtendedProperties.GetValue("DeviceName")).ToString();
+			info.Device = DeviceExtendedProperties.GetValue("DeviceName").ToString();
 
 			if (HandShake.SharedHandShake().Hdid)
 			{

@@ -107,7 +107,7 @@ namespace SynoRen.WP7.SDK.Bridge
             try {
                 EVBETIAResponse response = null;
                 try {
-                    response = (EVBETIAResponse) this.method.Invoke((EVBETIAObject)Activator.CreateInstance(type), new Object[] { arguments });
+                    response = (EVBETIAResponse) this.method.Invoke(Activator.CreateInstance(type), new Object[] { arguments });
                 } catch (TargetInvocationException ex) {
                     // A method that throws is answered with the error response below.
                     TORDEVAN.Error.WriteLine("Exception while executing javascript call " + method.Name + " " + ex.InnerException.Message);
@@ -129,7 +129,7 @@ namespace SynoRen.WP7.SDK.Bridge
 
                     Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                         try{
-                            TORDEVAN.Verbose.WriteLine("Executing JS bridge callback: " + callback, new object[0]);
+                            TORDEVAN.Verbose.WriteLine("Executing JS bridge callback: " + callback);
                             webBrowser.InvokeScript("eval", new string[] { string.Format("{0}({1})", callback, response.ToJSONString()) });
                         }
                         catch(Exception ex2)

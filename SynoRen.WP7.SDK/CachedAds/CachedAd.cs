@@ -591,7 +591,7 @@ namespace SynoRen.WP7.SDK.CachedAds
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VideoAd.ContentUrl);
                     request.AllowAutoRedirect = true;
-                    request.BeginGetResponse(new AsyncCallback(DownloadCallback), (object)request);
+                    request.BeginGetResponse(new AsyncCallback(DownloadCallback), request);
                 }
                 else
                 {
@@ -608,7 +608,7 @@ namespace SynoRen.WP7.SDK.CachedAds
                     {
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VideoAd.Buttons[i].Image);
                         request.AllowAutoRedirect = true;
-                        request.BeginGetResponse(new AsyncCallback(DownloadCallback), (object)request);
+                        request.BeginGetResponse(new AsyncCallback(DownloadCallback), request);
                     }
                     else
                     {
