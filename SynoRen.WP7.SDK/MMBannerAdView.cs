@@ -21,7 +21,7 @@ namespace SynoRen.WP7.SDK
             }
         }
 
-        private int refreshTimer = -1; // in seconds, minimum 15; -1 is disabled (manual)
+        private int refreshTimer = TORDEVAN.REFRESH_TIMER_OFF; // in seconds, minimum 15; -1 is disabled (manual)
         public int RefreshTimer 
         { 
             get
@@ -33,10 +33,10 @@ namespace SynoRen.WP7.SDK
             {                
                 // Any negative value turns refreshing off and is stored as -1, which GetURLParams
                 // reports as "manual".
-                if (value <= -1)
+                if (value <= TORDEVAN.REFRESH_TIMER_OFF)
                 {
                     TORDEVAN.Debug.WriteLine("RefreshTimer disabled.");
-                    refreshTimer = -1;
+                    refreshTimer = TORDEVAN.REFRESH_TIMER_OFF;
                     if (refreshDispatchTimer.IsEnabled)
                     {
                         refreshDispatchTimer.Stop();
@@ -46,7 +46,7 @@ namespace SynoRen.WP7.SDK
                 {
                     // Values from 0 to 14 are raised to 15 seconds, the minimum; the log line
                     // shows the value the caller asked for, not the stored one.
-                    refreshTimer = (value < 15 && value >= 0) ? 15 : value;
+                    refreshTimer = (value < TORDEVAN.MIN_REFRESH && value >= 0) ? TORDEVAN.MIN_REFRESH : value;
                     TORDEVAN.Debug.WriteLine("RefreshTimer enabled: {0} seconds", value);
                                         
                     // Setting the interval and calling Start also restarts a timer that is already
@@ -158,7 +158,7 @@ namespace SynoRen.WP7.SDK
         {
             // Resumes only when refresh is enabled, so a disabled timer stays off after an overlay
             // closes.
-            if (refreshTimer != -1)
+            if (refreshTimer != TORDEVAN.REFRESH_TIMER_OFF)
             {
                 TORDEVAN.Debug.WriteLine("Resuming the refresh timer.");
                 refreshDispatchTimer.Start();
@@ -167,7 +167,7 @@ namespace SynoRen.WP7.SDK
 
         internal override void GetURLParams(System.Collections.Generic.Dictionary<string,string> urlParams) {
             // Tells the server the refresh interval in seconds, or "manual" when refresh is off.
-            urlParams["ar"] = refreshTimer == -1 ? "manual" : refreshTimer.ToString();
+            urlParams["ar"] = refreshTimer == TORDEVAN.REFRESH_TIMER_OFF ? "manual" : refreshTimer.ToString();
             urlParams["cachedvideo"] = "false";
             urlParams["video"] = "false";
             urlParams["reqtype"] = "getad";

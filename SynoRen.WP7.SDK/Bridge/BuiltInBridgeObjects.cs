@@ -133,7 +133,7 @@ namespace SynoRen.WP7.SDK.Bridge
 					if (image != null)
 					{
 						EVBETIAResponse response = new EVBETIAResponse();
-						response.Result = 1;
+						response.Result = EVBETIAResponse.RESULT_SUCCESS;
 						response.Response = Convert.ToBase64String(image);
 						image = null;
 						return response;
@@ -151,7 +151,7 @@ namespace SynoRen.WP7.SDK.Bridge
 					if (image != null)
 					{
 						EVBETIAResponse response = new EVBETIAResponse();
-						response.Result = 1;
+						response.Result = EVBETIAResponse.RESULT_SUCCESS;
 						response.Response = Convert.ToBase64String(image);
 						image = null;
 						return response;
@@ -716,7 +716,7 @@ namespace SynoRen.WP7.SDK.Bridge
 		public EVBETIAResponse getInfo(Dictionary<string, string> arguments)
 		{
 			MMDeviceInfoObject info = new MMDeviceInfoObject();
-			info.SdkVersion = "4.5.0-12.04.27.wsl";
+			info.SdkVersion = TORDEVAN.SDKVER;
 			info.Platform = "Windows Phone 7";
 			info.Version = Environment.OSVersion.ToString();
 			info.Device = DeviceExtendedProperties.GetValue("DeviceName").ToString();

@@ -22,7 +22,7 @@ namespace SynoRen.WP7.SDK.Bridge
 
             Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                 MessageBoxResult ret = MessageBox.Show(message, title, MessageBoxButton.OKCancel);
-                response.Result = 1;
+                response.Result = EVBETIAResponse.RESULT_SUCCESS;
                 response.Response = ret == MessageBoxResult.OK ? "1": "0";
                 autoResetEvent.Set();
             });

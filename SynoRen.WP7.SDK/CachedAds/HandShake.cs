@@ -228,7 +228,7 @@ namespace SynoRen.WP7.SDK.CachedAds
           }
         }
 
-        urlParams.Append("&mmisdk=" + Uri.EscapeDataString("4.5.0-12.04.27.wsl"));
+        urlParams.Append("&mmisdk=" + Uri.EscapeDataString(TORDEVAN.SDKVER));
         urlParams.Append("&language=" + CultureInfo.CurrentCulture.TwoLetterISOLanguageName.ToUpper() +
             "&country=" + RegionInfo.CurrentRegion.TwoLetterISORegionName.ToUpper());
 
@@ -241,9 +241,9 @@ namespace SynoRen.WP7.SDK.CachedAds
 
         urlParams.Append("&cachebuster=" + DateTime.Now.Ticks.ToString());
 
-        TORDEVAN.Verbose.WriteLine("Calling for a handshake: " + "http://ads.adserver.example/appConfigServlet?apid=" + Apid + urlParams.ToString());
+        TORDEVAN.Verbose.WriteLine("Calling for a handshake: " + TORDEVAN.HANDSHAKE_URL + Apid + urlParams.ToString());
 
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://ads.adserver.example/appConfigServlet?apid=" + Apid + urlParams.ToString());
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(TORDEVAN.HANDSHAKE_URL + Apid + urlParams.ToString());
         request.Method = "GET";
 
         request.BeginGetResponse(new AsyncCallback(RefreshHandShakeCallback), request);
