@@ -42,7 +42,7 @@ namespace wellaLin
         readonly string currentAdHtml;
         int clickBehavior = SHOULD_OVERLAY;
         bool debugMode = true;
-        string dob;
+        string children;
         string education;
         string env;
         string ethnicity;
@@ -121,8 +121,8 @@ namespace wellaLin
 
         public string Children
         {
-            get { return dob; }
-            set { dob = value; }
+            get { return children; }
+            set { children = value; }
         }
 
         public string Education
@@ -509,45 +509,45 @@ namespace wellaLin
                     Debug.WriteLine("Northwind Ads: Movie File, from the overlay");
                     if (e.Uri != null)
                     {
-                        var mediaParam = new MediaPlayerLauncher();
-                        mediaParam.Media = new Uri(e.Uri.ToString(), UriKind.Absolute);
+                        var mediaPlayerLauncher = new MediaPlayerLauncher();
+                        mediaPlayerLauncher.Media = new Uri(e.Uri.ToString(), UriKind.Absolute);
                         VideoPlayerEvent();
-                        mediaParam.Show();
+                        mediaPlayerLauncher.Show();
                     }
                     e.Cancel = true;
                 }
                 else if (clickBehavior == SHOULD_OVERLAY)
                 {
-                    var _overlay = new MMOverlayView(mainPage);
-                    _overlay.OverlayPopup.Closed += Overlay_Closed;
-                    _overlay.OverlayPopup.Opened += Overlay_Opened;
-                    _overlay.OverlayPopup.IsOpen = true;
+                    var overlay = new MMOverlayView(mainPage);
+                    overlay.OverlayPopup.Closed += Overlay_Closed;
+                    overlay.OverlayPopup.Opened += Overlay_Opened;
+                    overlay.OverlayPopup.IsOpen = true;
                     OverlayOpenedEvent();
-                    _overlay.MMOverlayViewBrowser.Source = e.Uri;
-                    _overlay.PageTurnLeftToRightAnimation.Begin();
+                    overlay.MMOverlayViewBrowser.Source = e.Uri;
+                    overlay.PageTurnLeftToRightAnimation.Begin();
                 }
                 else if (clickBehavior == CLICK_TO_MOVIE)
                 {
-                    var mediaParam = new MediaPlayerLauncher();
-                    mediaParam.Media = new Uri(e.Uri.ToString(), UriKind.Absolute);
+                    var mediaPlayerLauncher = new MediaPlayerLauncher();
+                    mediaPlayerLauncher.Media = new Uri(e.Uri.ToString(), UriKind.Absolute);
                     VideoPlayerEvent();
-                    mediaParam.Show();
+                    mediaPlayerLauncher.Show();
                 }
                 else if (clickBehavior == CLICK_TO_MARKETPLACE)
                 {
-                    var marketplaceParam = new MarketplaceDetailTask();
-                    marketplaceParam.ContentIdentifier = e.Uri.ToString();
+                    var marketplaceDetailTask = new MarketplaceDetailTask();
+                    marketplaceDetailTask.ContentIdentifier = e.Uri.ToString();
                     MarketplaceOpenedEvent();
-                    marketplaceParam.Show();
+                    marketplaceDetailTask.Show();
                 }
                 else
                 {
-                    var webParam = new WebBrowserTask();
+                    var webBrowserTask = new WebBrowserTask();
 
-                    webParam.URL = Uri.EscapeDataString(e.Uri.ToString());
+                    webBrowserTask.URL = Uri.EscapeDataString(e.Uri.ToString());
 
                     BrowserOpenedEvent();
-                    webParam.Show();
+                    webBrowserTask.Show();
                 }
                 e.Cancel = true;
             }
@@ -604,19 +604,19 @@ namespace wellaLin
                 if (e.Value.StartsWith("shouldOpenMarketplace"))
                 {
                     url = e.Value.Remove(0, 22);
-                    var marketplaceParam = new WebBrowserTask();
-                    marketplaceParam.URL = Uri.EscapeDataString(url);
-                    marketplaceParam.Show();
+                    var webBrowserTask = new WebBrowserTask();
+                    webBrowserTask.URL = Uri.EscapeDataString(url);
+                    webBrowserTask.Show();
                 }
                 if (e.Value.StartsWith("shouldOpenMovie"))
                 {
                     url = e.Value.Remove(0, 16);
                     if (url != null)
                     {
-                        var videoPlayerParam = new MediaPlayerLauncher();
+                        var mediaPlayerLauncher = new MediaPlayerLauncher();
 
-                        videoPlayerParam.Media = new Uri(url, UriKind.Absolute);
-                        videoPlayerParam.Show();
+                        mediaPlayerLauncher.Media = new Uri(url, UriKind.Absolute);
+                        mediaPlayerLauncher.Show();
                     }
                 }
                 if (e.Value.StartsWith("getUAString"))

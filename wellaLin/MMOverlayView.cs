@@ -180,40 +180,39 @@ namespace wellaLin
 			// the correct rectangles for touch events a.k.a. swipe actions.
 			
 			// notifyString = "CreateSwipeRectangle:" + posterURL + strX + "," + strY + "," + strW + "," + strH;
-			string FOUR_SIDES = "CreateSwipeRectangle:";
-			if (e.Value.StartsWith(FOUR_SIDES)) {
+			string SWIPE_RECTANGLE = "CreateSwipeRectangle:";
+			if (e.Value.StartsWith(SWIPE_RECTANGLE)) {
 				
-				string[] rest = e.Value.Substring(FOUR_SIDES.Length).Split((char)',');
-				int i_strX, i_strY, i_strW, i_strH;
+				string[] rest = e.Value.Substring(SWIPE_RECTANGLE.Length).Split(',');
+				int x, y, width, height;
 				// rest[0] is the poster URL and rest[1..4] are x, y, w, h, so at least five fields
 				// are needed; a bad number or a negative size drops the whole request instead of
 				// throwing.
 				if (rest.Length < 5
-					|| !int.TryParse(rest[1], out i_strX)
-					|| !int.TryParse(rest[2], out i_strY)
-					|| !int.TryParse(rest[3], out i_strW)
-					|| !int.TryParse(rest[4], out i_strH)
-					|| i_strW < 0 || i_strH < 0) {
+					|| !int.TryParse(rest[1], out x)
+					|| !int.TryParse(rest[2], out y)
+					|| !int.TryParse(rest[3], out width)
+					|| !int.TryParse(rest[4], out height)
+					|| width < 0 || height < 0) {
 					alert("Contoso Ads: Malformed CreateSwipeRectangle notification");
 					return;
 				}
-				string posterURL = rest[0];
 				// The script's y is shifted down 180 pixels before the popup is placed, so y=100
 				// puts the rectangle at 280.
-				i_strY += 180; // Another hack for rectangle placements. 
+				y += 180; // Another hack for rectangle placements. 
 
 				
 				// Create Our Popup
 				Popup popup = new Popup();
-				popup.HorizontalOffset = i_strX;
-				popup.VerticalOffset = i_strY;
-				popup.Width = i_strW;
-				popup.Height = i_strH;
+				popup.HorizontalOffset = x;
+				popup.VerticalOffset = y;
+				popup.Width = width;
+				popup.Height = height;
 				
 				// Create Our Rectangle
 				Rectangle gray = new Rectangle();
-				gray.Width = i_strW;
-				gray.Height = i_strH;
+				gray.Width = width;
+				gray.Height = height;
 		        // Set a border so we can see it, and set the content.
 		        SolidColorBrush fillBrush;
 				fillBrush = new SolidColorBrush(Colors.Gray);
