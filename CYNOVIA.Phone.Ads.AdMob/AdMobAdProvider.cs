@@ -117,10 +117,10 @@ namespace CYNOVIA.Phone.Ads.AdMob
         /// </summary>
         public override void Clean()
         {
-            this._adFailedListener = WeakEventListenerExtensions.DetachToNull(this._adFailedListener);
-            this._adLeavingApplicationListener = WeakEventListenerExtensions.DetachToNull(this._adLeavingApplicationListener);
-            this._adPresentingScreenListener = WeakEventListenerExtensions.DetachToNull(this._adPresentingScreenListener);
-            this._adReceivedListener = WeakEventListenerExtensions.DetachToNull(this._adReceivedListener);
+            this._adFailedListener = this._adFailedListener.DetachToNull();
+            this._adLeavingApplicationListener = this._adLeavingApplicationListener.DetachToNull();
+            this._adPresentingScreenListener = this._adPresentingScreenListener.DetachToNull();
+            this._adReceivedListener = this._adReceivedListener.DetachToNull();
         }
 
         private void AdReceived(object sender)
