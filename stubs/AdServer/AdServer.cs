@@ -72,11 +72,11 @@ namespace AdServer
             string apid = request.Query["sdkapid"].FirstOrDefault() ?? request.Query["apid"].FirstOrDefault();
             JsonObject ad = apid == null ? null : inventory["ads"][apid] as JsonObject;
             string page = url.GetLeftPart(UriPartial.Path);
-            if (path == "/getAd.php5" && ad != null && ad["video"] != null && ((string)request.Query["adtype"] ?? "").StartsWith("MMFullScreen"))
+            bool fullScreen = ((string)request.Query["adtype"] ?? "").StartsWith("MMFullScreen");
+            if (path == "/getAd.php5" && ad != null && ad["video"] != null && fullScreen)
                 await SendFile(context, (string)ad["video"]);
             else if (path == "/getAd.php5")
             {
-                bool fullScreen = ((string)request.Query["adtype"] ?? "").StartsWith("MMFullScreen");
                 string html = ad == null ? "" : (string)ad[fullScreen ? "interstitial" : "banner"] ?? "";
                 await Send(context, ad == null ? "text/html" : (string)ad["contentType"] ?? "text/html", html);
             }
